@@ -1,0 +1,15 @@
+namespace HedgeWizard
+{
+#if WINDOWS || XBOX
+	static class Program
+	{
+		private static void Main(string[] args)
+		{
+			using (HedgeWizard game = new HedgeWizard())
+			{
+				game.Run();
+			}
+		}
+	}
+#endif
+}

@@ -1,0 +1,14 @@
+using Microsoft.Xna.Framework;
+
+namespace GUISystem
+{
+    public enum StackLayoutManagerFlags
+    {
+        Vertical,
+        Horizontal,
+
+        VerticalExpandToFillHorizontal,
+        HorizontalExpandToFillVertical,
+        
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.Xna.Framework;
+
+namespace GUISystem
+{
+    public class Layer
+    {
+        public Rectangle ViewportRect;
+    }
+}
