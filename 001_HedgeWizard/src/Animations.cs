@@ -620,7 +620,7 @@ namespace HedgeWizard
                 if (control is ImageControl) {
                     // dynamically controlling the scale of the imagecontrol only works
                     // if we set the imageLayout appropriately
-                    ((ImageControl) control).ImageLayout = ContentLayout.Stretch;
+                    ((ImageControl) control).ImageLayout = ContentLayout.TopLeft;
                     control.Size = new Size(initialDimensions.Width, initialDimensions.Height);
                 }
             }

@@ -33,7 +33,7 @@ namespace HedgeWizard
 			GUISystem.Control buttonContainer = new GUISystem.Control();
 			buttonContainer.Parent = parent; 
 			buttonContainer.Bounds = new Rectangle(x, y, 100, 30);
-			buttonContainer.LayoutManager = new GUISystem.StackingLayoutManager(GUISystem.ContentLayout.Left, GUISystem.StackLayoutManagerFlags.HorizontalStack, 0);
+			buttonContainer.LayoutManager = new GUISystem.StackingLayoutManager(GUISystem.ContentLayout.MiddleLeft, GUISystem.StackLayoutManagerFlags.Horizontal, 0);
 
 			GUISystem.ImageControl buttonImage = new GUISystem.ImageControl(buttonImageStr);
 			buttonImage.Parent = buttonContainer;

@@ -298,7 +298,7 @@ namespace HedgeWizard
 			tempRecord.numberText = new LabelControl();
 			tempRecord.numberText.Parent = spellBackControl;
 			tempRecord.numberText.Font = RenderSystem.GetFontByName(HedgeWizard.ft_mediumBold);
-			tempRecord.numberText.TextLayout = ContentLayout.NoWrap;
+			tempRecord.numberText.TextLayout = ContentLayout.Fitted;
 			tempRecord.numberText.StandardColor = util.SetColorAlpha(Color.White, 0);
 			tempRecord.numberText.Text = "1";
 			curReagentSelection = oldWizard == null ? 0 : oldWizard.getReagents(WSquare.EffectType.Wind);
@@ -319,7 +319,7 @@ namespace HedgeWizard
 			tempRecord.numberText = new LabelControl();
 			tempRecord.numberText.Parent = spellBackControl;
 			tempRecord.numberText.Font = RenderSystem.GetFontByName(HedgeWizard.ft_mediumBold);
-			tempRecord.numberText.TextLayout = ContentLayout.NoWrap;
+			tempRecord.numberText.TextLayout = ContentLayout.Fitted;
 			tempRecord.numberText.StandardColor = util.SetColorAlpha(Color.White, 0);
 			tempRecord.numberText.Text = "1";
 			curReagentSelection = oldWizard == null ? 0 : oldWizard.getReagents(WSquare.EffectType.Rain);
@@ -340,7 +340,7 @@ namespace HedgeWizard
 			tempRecord.numberText = new LabelControl();
 			tempRecord.numberText.Parent = spellBackControl;
 			tempRecord.numberText.Font = RenderSystem.GetFontByName(HedgeWizard.ft_mediumBold);
-			tempRecord.numberText.TextLayout = ContentLayout.NoWrap;
+			tempRecord.numberText.TextLayout = ContentLayout.Fitted;
 			tempRecord.numberText.StandardColor = util.SetColorAlpha(Color.White, 0);
 			tempRecord.numberText.Text = "1";
 			curReagentSelection = oldWizard == null ? 0 : oldWizard.getReagents(WSquare.EffectType.Fire);
@@ -361,7 +361,7 @@ namespace HedgeWizard
 			tempRecord.numberText = new LabelControl();
 			tempRecord.numberText.Parent = spellBackControl;
 			tempRecord.numberText.Font = RenderSystem.GetFontByName(HedgeWizard.ft_mediumBold);
-			tempRecord.numberText.TextLayout = ContentLayout.NoWrap;
+			tempRecord.numberText.TextLayout = ContentLayout.Fitted;
 			tempRecord.numberText.StandardColor = util.SetColorAlpha(Color.White, 0);
 			tempRecord.numberText.Text = "1";
 			curReagentSelection = oldWizard == null ? 0 : oldWizard.getReagents(WSquare.EffectType.Earth);

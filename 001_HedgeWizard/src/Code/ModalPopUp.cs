@@ -179,7 +179,7 @@ namespace HedgeWizard {
       if (stealFocus) {
         FocusStream setFocusTo;
         if (!HedgeWizard.staticMain.isCurrentPlayerSet()) {
-          setFocusTo = FocusStream.GlobalFocus;
+          setFocusTo = FocusStream.All;
         } else {
           setFocusTo = HedgeWizard.transPlayerIndexToFocusStream(HedgeWizard.staticMain.getCurrentPlayer());
         }

@@ -836,7 +836,7 @@ namespace HedgeWizard
             MouseTransparent = false;
 
             TableLM sizeBox = new TableLM(this, 0, 0);
-            sizeBox.addChild(new TableLM.CellRecord(contents, 0, 0, TableLM.Alignment.MIDDLE, TableLM.Alignment.MIDDLE));
+            sizeBox.addChild(new TableLM.CellRecord(contents, 0, 0, TableLM.Alignment.Center, TableLM.Alignment.Center));
 
             this.Click += onClick;
         }

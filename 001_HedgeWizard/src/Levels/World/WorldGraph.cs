@@ -691,7 +691,7 @@ namespace HedgeWizard {
                             windBar.Location = new Point(5, 5);
                             windBar.SetProperty(eff_windBarInner, true);
                             var barSize = new Size(windBar.Width, windBar.Height);
-                            windBar.ImageLayout = ContentLayout.Stretch;
+                            windBar.ImageLayout = ContentLayout.TopLeft;
                             windBar.Size = barSize;
                             windParent.Size = new Size(windBackground.Width, windBackground.Height);
                             Point windLoc = worldToGraph(sr.square.x, sr.square.y);

@@ -229,7 +229,7 @@ namespace GUISystem
                 }
             }
 
-            currentModifiers = (numLockState ? KeyModifierEnum.NumLock : 0) | (capsLockState ? KeyModifierEnum.CapsLock : 0)| (shiftState ? KeyModifierEnum.Shift : 0) | (ctrlState ? KeyModifierEnum.Control : 0) | (altState ? KeyModifierEnum.Alt : 0);
+            currentModifiers = (numLockState ? KeyModifierEnum.NumLock : 0) | (capsLockState ? KeyModifierEnum.CapsLock : 0)| (shiftState ? KeyModifierEnum.Shifted : 0) | (ctrlState ? KeyModifierEnum.Control : 0) | (altState ? KeyModifierEnum.Alt : 0);
             s_capsLockStates[iPlayerIndex] = ((currentModifiers & KeyModifierEnum.CapsLock) != 0);
             s_numLockStates[iPlayerIndex] = ((currentModifiers & KeyModifierEnum.NumLock) != 0);
         }

@@ -69,7 +69,9 @@ public enum FocusStream
 	GamePad2 = 1 << 2,
 	GamePad3 = 1 << 3,
 	GamePad4 = 1 << 4,
-	All = (1<<5) - 1
+	All = (1<<5) - 1,
+	Menu = 1 << 5,				//!< a layer that takes keys ahead of the device streams (a menu)
+	GameDialogFocus = 1 << 6,	//!< a layer that takes keys ahead of the device streams (a dialog)
 }
 
 }
