@@ -1068,13 +1068,13 @@ namespace HedgeWizard
             if (currImage >= animList.Length)
             {
                 if (destroyAfterLoop) {
-                    staticMain.graph.animan.removeAnimation(this);
+                    HedgeWizard.staticMain.graph.animan.removeAnimation(this);
                     control.Parent = null;
                 }
                 currImage = -1;
 
                 if (cycleSound != null && util.flipDice(cycleSoundChance)) {
-                    staticMain.sounds.ensureSound(cycleSound).playNew(false);
+                    HedgeWizard.staticMain.sounds.ensureSound(cycleSound).playNew(false);
                 }
             }
 

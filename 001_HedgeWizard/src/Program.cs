@@ -1,6 +1,6 @@
 namespace HedgeWizard
 {
-#if WINDOWS || XBOX
+#if WINDOWS || XBOX || DESKTOPGL
 	static class Program
 	{
 		private static void Main(string[] args)

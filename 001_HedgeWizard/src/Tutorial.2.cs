@@ -49,7 +49,7 @@ namespace HedgeWizard {
         }
 
         public override void update(HedgeWizard main, GameTime time) {
-            if( fireSpell.isShown() && main.world.getSquare( "T", 15 ).resource == WSquare.Resource.None ) {
+            if( fireSpell.isShown() && main.world.getSquare( "T", 15 ).resource == WSquare.EffectType.None ) {
                 fireSpell.hide( main.graph );
             }
             base.update(main, time);

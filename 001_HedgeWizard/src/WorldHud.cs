@@ -272,7 +272,7 @@ namespace HedgeWizard
 				fastTimeWhite.Width + timerBottomPad, fastTimeWhite.Height + timerBottomPad);
 
 			GlyphInfo spellBackInfo = new GlyphInfo();
-			RenderSystem.GetGlyphInfo("spellSelectorBack", ref spellBackInfo);
+			RenderSystem.GetGlyphInfo("spellSelectorBack", out spellBackInfo);
 			Control spellBackControl = new Control();
 			spellBackControl.Parent = this;
 			spellBackControl.Bounds = new Rectangle(modeSpriteLoc.X, modeSpriteLoc.Y, 
@@ -525,7 +525,7 @@ namespace HedgeWizard
 			}
 
 			GlyphInfo spellBackInfo = new GlyphInfo();
-			RenderSystem.GetGlyphInfo("spellSelectorBack", ref spellBackInfo);
+			RenderSystem.GetGlyphInfo("spellSelectorBack", out spellBackInfo);
 
 			for (int i = 0; i < 11; i++) 
 			{

@@ -42,11 +42,11 @@ namespace HedgeWizard
         static String[] GetImageNameComponentStrings()
         {
             String[] result = new String[5];
-            result[(int)ImageNameComponent.RiverVariation] = "river-";
-            result[(int)ImageNameComponent.RiverDryVariation] = "river-dry-";
-            result[(int)ImageNameComponent.FireVariation] = "-fire";
-            result[(int)ImageNameComponent.DisabledVariation] = "-disabled";
-            result[(int)ImageNameComponent.None] = "";
+            result[(int)ImageNameComponent.River] = "river-";
+            result[(int)ImageNameComponent.RiverDry] = "river-dry-";
+            result[(int)ImageNameComponent.Fire] = "-fire";
+            result[(int)ImageNameComponent.Disabled] = "-disabled";
+            result[(int)ImageNameComponent.Empty] = "";
             return result;
         }
 
@@ -57,7 +57,7 @@ namespace HedgeWizard
         {
             int key = (int)curImage + ((int)find << 16) + ((int)replace << 24);
             RenderableHandle result = default(RenderableHandle);
-            if (s_replacementImages.TryGetValue(key, ref result)) {
+            if (s_replacementImages.TryGetValue(key, out result)) {
                 return result;
             }
 

@@ -546,7 +546,7 @@ namespace HedgeWizard {
                             break;
                         }
                     }
-                    if (sr.square.structure == WSquare.StructureType.Blank) {
+                    if (sr.square.structure == WSquare.StructureType.None) {
                         foreach (Control doodad in sr.doodads) {
                             if (doodad.HasProperty(sp_Structure)) {
                                 removeSprite(sr, doodad, true);
@@ -599,7 +599,7 @@ namespace HedgeWizard {
                             var soggy = new ImageControl(soggyName);
                             soggy.Parent = sr.soggyParent;
                             GlyphInfo soggyGlyph = default(GlyphInfo);
-                            RenderSystem.GetGlyphInfo(soggyName, ref soggyGlyph);
+                            RenderSystem.GetGlyphInfo(soggyName, out soggyGlyph);
                             int inset = -1*soggyBorder;
                             soggy.Location = new Point(
                                 util.rand.Next(squareSize - soggyGlyph.Width - 2*inset) +
@@ -923,7 +923,7 @@ namespace HedgeWizard {
         }
 
         private void createStructResDoodads(SquareRecord sr) {
-            if (sr.square.structure != WSquare.StructureType.Blank) {
+            if (sr.square.structure != WSquare.StructureType.None) {
                 Control structure = null;
                 switch (sr.square.structure) {
                     case WSquare.StructureType.Tower:
@@ -1034,7 +1034,7 @@ namespace HedgeWizard {
             var ret = new ImageControl(imageName);
             ret.Parent = parent;
             GlyphInfo glyph = default(GlyphInfo);
-            RenderSystem.GetGlyphInfo(ret.Image, ref glyph);
+            RenderSystem.GetGlyphInfo(ret.Image, out glyph);
             ret.MouseTransparent = true;
             Point graphLoc = worldToGraph(sr.square.x, sr.square.y);
 
@@ -1292,7 +1292,7 @@ namespace HedgeWizard {
                     r.waypoints = new List<LineControl>();
                     peasants[p] = r;
                     GlyphInfo glyph = default(GlyphInfo);
-                    RenderSystem.GetGlyphInfo(pImage.Image, ref glyph);
+                    RenderSystem.GetGlyphInfo(pImage.Image, out glyph);
                     pImage.Size = new Size(glyph.Width, glyph.Height);
                 }
 
@@ -1908,7 +1908,7 @@ namespace HedgeWizard {
         public void createWindBlowAnimation(WSquare windSquare, WSquare rainSquare) {
             if (util.flipDice(.5)) {
                 GlyphInfo glyph = default(GlyphInfo);
-                RenderSystem.GetGlyphInfo("windBlow", ref glyph);
+                RenderSystem.GetGlyphInfo("windBlow", out glyph);
                 Point start = worldToGraph(windSquare.center.X, windSquare.center.Y);
                 start.X = start.X - glyph.Width/2;
                 start.Y = start.Y - glyph.Height/2;
@@ -2121,7 +2121,7 @@ namespace HedgeWizard {
                 Control windBar = barParents[0];
 
                 GlyphInfo barInfo = default(GlyphInfo);
-                RenderSystem.GetGlyphInfo("eff-Wind-Bar", ref barInfo);
+                RenderSystem.GetGlyphInfo("eff-Wind-Bar", out barInfo);
                 windBar.Size = new Size(util.round(barInfo.Width*(1 - percentDone)), windBar.Height);
             }
         }

@@ -133,7 +133,7 @@ namespace HedgeWizard
                 {
                     if (main.world.tiles[x][y].numEffects() > 0)
                     {
-                        for (int e = 0; e < (int)WSquare.EffectType.NUM_EFFECTS; e++)
+                        for (int e = 0; e < (int)WSquare.EffectType.LastEffect; e++)
                         {
                             WSquare.EffectType et = (WSquare.EffectType)e;
                             if (main.world.tiles[x][y].hasEffect(et))
@@ -160,7 +160,7 @@ namespace HedgeWizard
 
         public void ensureSquareDicts ()
         {
-            for (int e = 0; e < (int)WSquare.EffectType.NUM_EFFECTS; e++)
+            for (int e = 0; e < (int)WSquare.EffectType.LastEffect; e++)
             {
                 WSquare.EffectType et = (WSquare.EffectType)e;
                 squareRecords[et] = new List<WSquare>();
@@ -848,7 +848,7 @@ namespace HedgeWizard
                         }
                         WSquare peasantSquare = peasant.getSquare();
 
-                        if (peasantSquare.resource != WSquare.ResourceType.NONE && !peasant.getSquare().hasEffect(WSquare.EffectType.Zombie))
+                        if (peasantSquare.resource != WSquare.EffectType.None && !peasant.getSquare().hasEffect(WSquare.EffectType.Zombie))
                         {
                             //Get the resource
                             peasant.collectResource();
