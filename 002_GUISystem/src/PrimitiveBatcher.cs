@@ -138,6 +138,7 @@ namespace GUISystem
         private Vertex2DPositionTexture4DTexture2DTexture4DColorColorColor[] VerticesRect;
         private Vertex2DPositionTexture4DTexture1DTexture4DColor[] VerticesLine;
         private DrawSprite360Vertex[] VerticesSprite;
+        private static readonly Vector2[] SpriteCorners = { new Vector2(0, 0), new Vector2(1, 0), new Vector2(1, 1), new Vector2(0, 1) };
         private short[] IndicesSprite;
         private GraphicsDevice GraphicsDevice;
         private int m_curPrimitive;
@@ -196,7 +197,7 @@ namespace GUISystem
 
             VerticesLine = new Vertex2DPositionTexture4DTexture1DTexture4DColor[MaxPrimitivesPerBatch * 6];
 
-            VerticesSprite = new DrawSprite360Vertex[MaxPrimitivesPerBatch];
+            VerticesSprite = new DrawSprite360Vertex[MaxPrimitivesPerBatch * 4]; // four corners per sprite
             IndicesSprite = new short[MaxPrimitivesPerBatch * 6];
 
             for (short i = 0; i < MaxPrimitivesPerBatch; ++i)
@@ -310,7 +311,7 @@ namespace GUISystem
                         Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleList,
                         VerticesSprite,
                         0,
-                        m_curPrimitive,
+                        m_curPrimitive * 4,
                         IndicesSprite,
                         0,
                         m_curPrimitive * 2); // 2 triangles per rect
@@ -482,7 +483,11 @@ namespace GUISystem
                     m_curPass.Apply();
             }
 
-            VerticesSprite[m_curPrimitive] = drawSprite;
+            for (int i = 0; i < 4; ++i)
+            {
+                VerticesSprite[m_curPrimitive * 4 + i] = drawSprite;
+                VerticesSprite[m_curPrimitive * 4 + i].corner = SpriteCorners[i];
+            }
             ++m_curPrimitive;
         }
     }

@@ -28,7 +28,9 @@ namespace GUISystem
             RenderSystem.LoadGlyphSet(glyphData.Glyphs);
             RenderSystem.LoadFontSet(glyphData.Fonts);
 
-            return null;
+            return new LoadedRenderSystem();
         }
     }
+
+    internal sealed class LoadedRenderSystem : RenderSystem { } // Content.Load throws when a reader returns null
 }

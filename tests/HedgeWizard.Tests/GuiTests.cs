@@ -19,6 +19,7 @@ namespace HedgeWizard.Tests
         public void KeysReachTheStreamsFocusAndTheMenuAndDialogLayersFirst()
         {
             var log = new List<string>();
+            Control before = GUI.GetFocus(FocusStream.Keyboard);
             Control game = KeyRecorder(log, "game"), pad = KeyRecorder(log, "pad"), dialog = KeyRecorder(log, "dialog"), menu = KeyRecorder(log, "menu");
             GUI.SetFocus(FocusStream.All, game);
             GUI.SetFocus(FocusStream.GamePad2, pad);
@@ -44,7 +45,7 @@ namespace HedgeWizard.Tests
             // a disabled control leaves every stream
             pad.Enabled = false;
             Assert.Null(GUI.GetFocus(FocusStream.GamePad2));
-            GUI.SetFocus(FocusStream.All, null);
+            GUI.SetFocus(FocusStream.All, before);
         }
 
         [Fact]

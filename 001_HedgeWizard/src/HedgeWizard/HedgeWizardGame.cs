@@ -404,13 +404,13 @@ namespace HedgeWizard
         {
             if (isAllowedInput(e.FocusStream, e.Key))
             {
-                heldKeys.Add(Input.transPCToXbox(e.Key));
+                heldKeys.Add(e.Key);
             }
         }
 
         public void universalKeyUp(Control sender, KeyEvent e)
         {
-            heldKeys.Remove(Input.transPCToXbox(e.Key));
+            heldKeys.Remove(e.Key);
         }
 
         void gameFocusControl_KeyPress(Control sender, KeyPressEvent e)

@@ -37,6 +37,7 @@ namespace GUISystem
 			new Vertex2DPosition(new Vector2(1, 1)),
 			new Vertex2DPosition(new Vector2(0, 1)),
 		};
+		private static short[] s_indices = new short[] { 0, 1, 2, 0, 2, 3 };
 
 		#endregion
 		#region static Resources
@@ -263,15 +264,16 @@ namespace GUISystem
 			s_paramClip.SetValue (clip);
 			s_paramMapSize.SetValue (m_mapSize);
 
+			s_mapPass.Apply (); // first: Apply binds the effect's unset texture parameters to the sampler slots
+
 			TextureCollection graphicsTexturesCollection = graphics.Textures;
 			graphicsTexturesCollection[0] = this.m_mapTexture;
 			graphicsTexturesCollection[1] = s_elementTexture[whichMipToDraw];
 			graphicsTexturesCollection[2] = s_elementTexture[whichNextMipToDraw];
 			graphicsTexturesCollection[3] = s_colorPalette;
 
-			s_mapPass.Apply ();
-
 			graphics.BlendState = BlendState.AlphaBlend;
+			graphics.DrawUserIndexedPrimitives (PrimitiveType.TriangleList, s_vertices, 0, 4, s_indices, 0, 2, s_vertexDecl);
 		}
 	}
 }

@@ -9,6 +9,7 @@ namespace GUISystem
         public Vector4 position;
         public Vector4 clipRectangle;
         public Color color;
+        public Vector2 corner; // (0,0) to (1,1): which corner of the sprite this vertex is
 
         private static VertexElement[] VertexElements
         {
@@ -20,6 +21,7 @@ namespace GUISystem
                     new VertexElement(16, VertexElementFormat.Vector4, VertexElementUsage.TextureCoordinate, 1),
                     new VertexElement(32, VertexElementFormat.Vector4, VertexElementUsage.TextureCoordinate, 2),
                     new VertexElement(48, VertexElementFormat.Color, VertexElementUsage.TextureCoordinate, 3),
+                    new VertexElement(52, VertexElementFormat.Vector2, VertexElementUsage.TextureCoordinate, 4),
                 });
             }
         }
