@@ -124,6 +124,11 @@ namespace HedgeWizard
             }
             else if (world != null)
             {
+                applyHeldInput(gameTime);
+                if (newWorldPreview != -1 && (worldSwap == null || !worldSwap.isRunning()))
+                {
+                    newWorldPreview = -1;
+                }
                 if (!inCreationPhase())
                 {
                     loop.tick(gameTime);
@@ -336,44 +341,79 @@ namespace HedgeWizard
         {
             inittingNewGame = true;
             hideSplashScreen();
-            if (type != newGameType.timeJump)
+            WorldModel previousWorld = world;
+            WorldGraph oldGraph = graph;
+            if (type == newGameType.timeJump)
+            {
+                loop.Destroy();
+                hud.Parent = null;
+            }
+            else
             {
                 oldWorlds.Clear();
                 currWorldPreview = newWorldPreview = -1;
                 worldSwap = null;
+                destroyLevel();
+                oldGraph = null;
             }
-            destroyLevel();
 
-            world = new WorldModel(this);
+            world = type == newGameType.timeJump ? saved.world.clone() : new WorldModel(this);
             loop = new GameLoop(this);
             graph = new WorldGraph(this);
             graph.Parent = GUI.TopLevelControl;
             hud = new WorldHud(this);
             hud.Parent = GUI.TopLevelControl;
 
-            string title = null, message = null;
-            LevelLoader.LoadLevel(world, level, ref title, ref message);
-            wizard = new Wizard();
-            hud.updateHud(true, null, true, wizard);
-
-            WSquare start = world.wizardStartSquare;
-            if (start == null && world.peasants.Count > 0)
+            if (type == newGameType.timeJump)
             {
-                start = world.peasants[0].getSquare();
+                world.tutorial = previousWorld.tutorial;
+                wizard = saved.wizard.clone();
+                loop.updateAllSquareDicts();
+                hud.updateHud(true, null, false, wizard);
+                hud.enterTimeJumpMode();
+                int selected = saved.world.peasants.IndexOf(saved.mode);
+                hud.mode = selected == -1 ? null : world.peasants[selected];
+                graph.cursorLoc = saved.cursorLoc;
             }
-            graph.cursorLoc = start == null ? new Vector2(0, 0) : new Vector2(start.x, start.y);
-            graph.updateWorldGraph(true, null, null);
-            if (world.tutorial != null)
+            else
+            {
+                string title = null, message = null;
+                LevelLoader.LoadLevel(world, level, ref title, ref message);
+                wizard = new Wizard();
+                hud.updateHud(true, null, true, wizard);
+                WSquare start = world.wizardStartSquare;
+                if (start == null && world.peasants.Count > 0)
+                {
+                    start = world.peasants[0].getSquare();
+                }
+                graph.cursorLoc = start == null ? new Vector2(0, 0) : new Vector2(start.x, start.y);
+            }
+            graph.updateWorldGraph(true, null, oldGraph);
+
+            if (type == newGameType.timeJump)
+            {
+                if (world.tutorial != null)
+                {
+                    world.tutorial.copyAndLiftOffHelpers(graph, graph);
+                    world.tutorial.reapplyHelpers(graph, hud);
+                }
+                worldSwap = new RenderCopyFadeAnimation(graph, oldGraph, 400, RenderCopyFadeAnimation.fadeType.In);
+                worldSwap.runDuringGamePause = true;
+                graph.animan.addAnimation(worldSwap);
+            }
+            else if (world.tutorial != null)
             {
                 world.tutorial.update(this, null);
             }
             loop.pause();
-            currentLevel = level;
-
-            if (world.tutorial == null || !world.tutorial.willControlBackgroundMusic())
+            if (type != newGameType.timeJump)
             {
-                sounds.fadeInCategory(SoundManager.snd_paused, SoundManager.snd_paused, true, true);
-                sounds.fadeOutCategory(SoundManager.snd_unpaused, SoundManager.snd_unpaused, true);
+                currentLevel = level;
+                if (world.tutorial == null || !world.tutorial.willControlBackgroundMusic())
+                {
+                    sounds.fadeInCategory(SoundManager.snd_paused, SoundManager.snd_paused, true, true);
+                    sounds.fadeOutCategory(SoundManager.snd_unpaused, SoundManager.snd_unpaused, true);
+                }
             }
             inittingNewGame = false;
         }
@@ -437,22 +477,197 @@ namespace HedgeWizard
                 loop.pause();
                 new StartMenu(this, wasPaused).Show();
             }
+            else if (Input.isKey(e.Key, GuiKeys.XboxStart))
+            {
+                if (loop.wonString != null)
+                {
+                    if (LevelLoader.levelExists(nextLevel))
+                        initNewGame(nextLevel, null, newGameType.freshStart);
+                    else
+                        returnToSplashScreen();
+                }
+                else if (!loop.paused)
+                {
+                    loop.pause();
+                }
+            }
+            else if (Input.isKey(e.Key, GuiKeys.XboxLeftTrigger))
+            {
+                goBackInTime();
+            }
+            else if (Input.isKey(e.Key, GuiKeys.XboxRightTrigger))
+            {
+                if (currWorldPreview != -1 && currWorldPreview < oldWorlds.Count - 1)
+                    jumpToWorld(currWorldPreview + 1);
+            }
+            else if (loop.finished() || inCreationPhase() || hud.mode == null)
+            {
+                return;
+            }
+            else if (Input.isKey(e.Key, GuiKeys.XboxX))
+            {
+                castSpell(WSquare.EffectType.Rain);
+            }
+            else if (Input.isKey(e.Key, GuiKeys.XboxY))
+            {
+                castSpell(WSquare.EffectType.Wind);
+            }
+            else if (Input.isKey(e.Key, GuiKeys.XboxB))
+            {
+                castSpell(WSquare.EffectType.Fire);
+            }
+            else if (Input.isKey(e.Key, GuiKeys.XboxA))
+            {
+                castSpell(WSquare.EffectType.Earth);
+            }
+            else if (world.tutorial != null && !world.tutorial.allowWaypoints)
+            {
+                // the bumpers only give standing orders where waypoints are allowed
+            }
+            else if (Input.isKey(e.Key, GuiKeys.XboxLeftShoulder))
+            {
+                hud.mode.AddWaypoint(graph.selectedSquare.square);
+            }
+            else if (Input.isKey(e.Key, GuiKeys.XboxRightShoulder))
+            {
+                hud.mode.ClearWaypoints();
+            }
+            if (Input.isKey(e.Key, GuiKeys.XboxDPadLeft) || Input.isKey(e.Key, GuiKeys.XboxDPadRight))
+            {
+                selectNextPeasant(true, Input.isKey(e.Key, GuiKeys.XboxDPadRight));
+            }
+            else if (Input.isKey(e.Key, GuiKeys.XboxDPadUp) || Input.isKey(e.Key, GuiKeys.XboxDPadDown))
+            {
+                selectNextPeasant(false, Input.isKey(e.Key, GuiKeys.XboxDPadDown));
+            }
+        }
+
+        void castSpell(WSquare.EffectType spell)
+        {
+            wizard.castSpell(spell, graph.selectedSquare.square);
+        }
+
+        /// <summary>
+        /// Selects the nearest peasant past the selected one in the direction pressed (wrapping round).
+        /// </summary>
+        void selectNextPeasant(bool onX, bool ascending)
+        {
+            if (hud.mode == null || world.peasants.Count < 2 || loop.finished())
+            {
+                return;
+            }
+            List<Peasant> sorted = new List<Peasant>(world.peasants);
+            sorted.Sort(new Peasant.locationSorter(onX, ascending).compare);
+            Peasant next = sorted[(sorted.IndexOf(hud.mode) + 1) % sorted.Count];
+            graph.changePeasantSelection(hud.mode, next);
+            hud.mode = next;
+        }
+
+        /// <summary>
+        /// Sticks and triggers held down: the left stick walks the selected peasant, the right stick moves the wand,
+        /// the right trigger runs time fast.
+        /// </summary>
+        void applyHeldInput(GameTime gameTime)
+        {
+            if (inCreationPhase() || (world.tutorial != null && !world.tutorial.allowFreeForAll()))
+            {
+                return;
+            }
+            float seconds = (float)gameTime.ElapsedGameTime.TotalSeconds;
+            Vector2 walk = heldDirection(GuiKeys.ControllerLeftTSLeft, GuiKeys.ControllerLeftTSRight, GuiKeys.ControllerLeftTSUp, GuiKeys.ControllerLeftTSDown)
+                + heldDirection(GuiKeys.S, GuiKeys.F, GuiKeys.E, GuiKeys.D);
+            if (walk != Vector2.Zero && hud.mode != null && !loop.paused)
+            {
+                hud.mode.targetLoc = walk;
+            }
+            Vector2 wand = heldDirection(GuiKeys.XboxRightStickLeft, GuiKeys.XboxRightStickRight, GuiKeys.XboxRightStickUp, GuiKeys.XboxRightStickDown);
+            if (wand != Vector2.Zero && !loop.finished())
+            {
+                graph.cursorLoc = world.ensureInBounds(graph.cursorLoc + wand * wandSpeed * seconds);
+            }
+            loop.fastTime = !loop.paused && isHeld(GuiKeys.XboxRightTrigger);
+        }
+
+        const float wandSpeed = 10; // squares per second
+
+        Vector2 heldDirection(GuiKeys left, GuiKeys right, GuiKeys up, GuiKeys down)
+        {
+            return new Vector2((isHeld(right) ? 1 : 0) - (isHeld(left) ? 1 : 0), (isHeld(down) ? 1 : 0) - (isHeld(up) ? 1 : 0));
+        }
+
+        bool isHeld(GuiKeys key)
+        {
+            foreach (GuiKeys held in heldKeys)
+            {
+                if (Input.isKey(held, key) && allowKeyPress(held))
+                    return true;
+            }
+            return false;
         }
 
         #endregion
 
         #region Time travel
 
+        /// <summary>
+        /// Keeps a snapshot of the world for time travel (before each spell); a spell cast while looking at the past
+        /// drops the snapshots after it.
+        /// </summary>
         public void saveWorld()
         {
+            clearFutureWorlds();
+            oldWorlds.Add(new SavedWorld(this));
         }
 
+        /// <summary>
+        /// Keeps a snapshot unless the last one is less than SavedWorld.saveDelay of game time old.
+        /// </summary>
         public void saveWorldOptional()
         {
+            if (oldWorlds.Count == 0 || world.elapsedTime - oldWorlds[oldWorlds.Count - 1].world.elapsedTime >= SavedWorld.saveDelay)
+            {
+                saveWorld();
+            }
         }
 
+        /// <summary>
+        /// Resuming from a snapshot: the later ones are dropped and time travel ends.
+        /// </summary>
         public void clearFutureWorlds()
         {
+            if (currWorldPreview != -1)
+            {
+                oldWorlds.RemoveRange(currWorldPreview + 1, oldWorlds.Count - currWorldPreview - 1);
+                currWorldPreview = newWorldPreview = -1;
+                hud.leaveTimeJumpMode();
+            }
+        }
+
+        /// <summary>
+        /// While paused or lost, steps back to the snapshot before the one shown; the first step back keeps the present as the last one.
+        /// </summary>
+        void goBackInTime()
+        {
+            if (!loop.paused || loop.wonString != null || oldWorlds.Count == 0 || currWorldPreview == 0)
+            {
+                return;
+            }
+            if (currWorldPreview == -1)
+            {
+                oldWorlds.Add(new SavedWorld(this));
+                currWorldPreview = oldWorlds.Count - 1;
+            }
+            jumpToWorld(currWorldPreview - 1);
+        }
+
+        void jumpToWorld(int index)
+        {
+            if ((worldSwap != null && worldSwap.isRunning()) || inCreationPhase())
+            {
+                return;
+            }
+            currWorldPreview = newWorldPreview = index;
+            oldWorlds[index].restore(this);
         }
 
         #endregion
