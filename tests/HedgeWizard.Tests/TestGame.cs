@@ -72,6 +72,16 @@ namespace HedgeWizard.Tests
                 game.RunOneFrame();
         }
 
+        public static void Hold(GuiKeys key)
+        {
+            GUI.SendKeyDownEvent(new KeyEvent(FocusStream.Keyboard, key, KeyModifierEnum.None));
+        }
+
+        public static void Release(GuiKeys key)
+        {
+            GUI.SendKeyUpEvent(new KeyEvent(FocusStream.Keyboard, key, KeyModifierEnum.None));
+        }
+
         public static void Press(GuiKeys key, FocusStream stream = FocusStream.Keyboard)
         {
             GUI.SendKeyDownEvent(new KeyEvent(stream, key, KeyModifierEnum.None));

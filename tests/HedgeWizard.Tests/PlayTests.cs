@@ -1,0 +1,165 @@
+using GUISystem;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace HedgeWizard.Tests
+{
+    /// <summary>Play through the game's own key handlers (keyboard keys through Input's pad map).</summary>
+    public class PlayTests
+    {
+        // level 1: tower at (5,10), a peasant at (8,10), gold at (20,10), forest at (12,4)
+        static void StartLevel1(HedgeWizard game, bool unpause)
+        {
+            game.initNewGame(1, null, HedgeWizard.newGameType.freshStart);
+            game.FinishCreation();
+            if (unpause)
+                TestGame.Press(GuiKeys.Space);
+        }
+
+        static void CastEarthAt(HedgeWizard game, int x, int y)
+        {
+            game.wizard.changeReagents(WSquare.EffectType.Earth, 1);
+            game.graph.cursorLoc = new Vector2(x + 0.5f, y + 0.5f);
+            TestGame.Press(GuiKeys.A);
+        }
+
+        [Fact]
+        public void PeasantsWalkSwitchAndTakeWaypoints()
+        {
+            TestGame.Run(game =>
+            {
+                StartLevel1(game, true);
+                Peasant first = game.hud.mode;
+                float startX = first.loc.X;
+                TestGame.Hold(GuiKeys.F);                 // left stick right
+                game.Frames(30);
+                TestGame.Release(GuiKeys.F);
+                Assert.True(first.loc.X > startX + 0.3f);
+
+                var second = new Peasant(new Vector2(30.5f, 10.5f), game);
+                game.world.addPeasant(second);
+                game.Frames(2);
+                TestGame.Press(GuiKeys.Right);            // D-pad right: the next peasant to the right
+                Assert.Same(second, game.hud.mode);
+
+                game.graph.cursorLoc = new Vector2(33.5f, 12.5f);
+                TestGame.Press(GuiKeys.RightControl);     // left bumper: a waypoint at the wand
+                Assert.Equal(game.world.getSquare(33, 12), Assert.Single(second.route).square);
+                TestGame.Press(GuiKeys.RightAlt);         // right bumper: the waypoints go
+                Assert.Empty(second.route);
+            });
+        }
+
+        [Fact]
+        public void ASpellChangesTheSquareUsesAReagentAndKeepsASnapshot()
+        {
+            TestGame.Run(game =>
+            {
+                StartLevel1(game, false);
+                TestGame.Hold(GuiKeys.OemPeriod);         // right stick right moves the wand, also while paused
+                game.Frames(20);
+                TestGame.Release(GuiKeys.OemPeriod);
+                Assert.True(game.graph.cursorLoc.X > 6);
+
+                CastEarthAt(game, 15, 15);
+                Assert.Equal(WSquare.TerrainType.Mountain, game.world.getSquare(15, 15).terrain);
+                Assert.Equal(0, game.wizard.getReagents(WSquare.EffectType.Earth));
+                Assert.Single(game.oldWorlds);
+                TestGame.Press(GuiKeys.A);                // no reagent left: nothing happens
+                Assert.Single(game.oldWorlds);
+            });
+        }
+
+        [Fact]
+        public void TheRightTriggerRunsTimeFastWhileHeld()
+        {
+            TestGame.Run(game =>
+            {
+                StartLevel1(game, true);
+                TestGame.Hold(GuiKeys.V);
+                game.Frames(2);
+                Assert.True(game.loop.fastTime);
+                var frame = new GameTime(System.TimeSpan.Zero, System.TimeSpan.FromMilliseconds(10));
+                Assert.Equal(40, game.loop.getElapsedTime(frame));
+                TestGame.Release(GuiKeys.V);
+                game.Frames(2);
+                Assert.False(game.loop.fastTime);
+            });
+        }
+
+        [Fact]
+        public void SteppingBackRestoresTheWorldAndResumingDropsTheLaterSnapshots()
+        {
+            TestGame.Run(game =>
+            {
+                StartLevel1(game, false);
+                CastEarthAt(game, 15, 15);
+                CastEarthAt(game, 16, 15);
+                Assert.Equal(2, game.oldWorlds.Count);
+
+                TestGame.Press(GuiKeys.C);                // left trigger: back to before the second spell
+                game.FinishCreation();
+                game.Frames(30);
+                Assert.Equal(1, game.currWorldPreview);
+                Assert.Equal(WSquare.TerrainType.Grass, game.world.getSquare(16, 15).terrain);
+                Assert.Equal(WSquare.TerrainType.Mountain, game.world.getSquare(15, 15).terrain);
+                TestGame.Press(GuiKeys.C);                // and before the first
+                game.FinishCreation();
+                game.Frames(30);
+                Assert.Equal(WSquare.TerrainType.Grass, game.world.getSquare(15, 15).terrain);
+                TestGame.Press(GuiKeys.V);                // right trigger: forward again
+                game.FinishCreation();
+                game.Frames(30);
+                Assert.Equal(1, game.currWorldPreview);
+                Assert.Equal(WSquare.TerrainType.Mountain, game.world.getSquare(15, 15).terrain);
+
+                TestGame.Press(GuiKeys.Space);            // Start resumes from here
+                Assert.False(game.loop.paused);
+                Assert.Equal(-1, game.currWorldPreview);
+                Assert.Equal(2, game.oldWorlds.Count);
+            });
+        }
+
+        [Fact]
+        public void GoldAtTheTowerWinsAndStartGoesOn()
+        {
+            TestGame.Run(game =>
+            {
+                StartLevel1(game, true);
+                game.achievements.highestLevel = 0;
+                Peasant peasant = game.hud.mode;
+                peasant.loc = new Vector2(6.2f, 10.5f);
+                peasant.carrying = WSquare.EffectType.Gold;
+                TestGame.Hold(GuiKeys.S);                 // left stick left, onto the tower
+                game.Frames(20);
+                TestGame.Release(GuiKeys.S);
+                Assert.NotNull(game.loop.wonString);
+                Assert.Equal(1, game.achievements.highestLevel);
+
+                TestGame.Press(GuiKeys.Space);
+                game.FinishCreation();
+                Assert.Equal(2, game.currentLevel);
+            });
+        }
+
+        [Fact]
+        public void ALostLevelGoesBackInTime()
+        {
+            TestGame.Run(game =>
+            {
+                StartLevel1(game, false);
+                CastEarthAt(game, 20, 15);
+                CastEarthAt(game, 5, 10);                 // a mountain on the tower
+                TestGame.Press(GuiKeys.Space);
+                game.Frames(5);
+                Assert.NotNull(game.loop.lostString);
+
+                TestGame.Press(GuiKeys.C);
+                game.FinishCreation();
+                Assert.Null(game.loop.lostString);
+                Assert.Equal(WSquare.StructureType.Tower, game.world.getSquare(5, 10).structure);
+                Assert.NotEqual(WSquare.TerrainType.Mountain, game.world.getSquare(5, 10).terrain);
+            });
+        }
+    }
+}
