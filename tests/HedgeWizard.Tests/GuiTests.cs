@@ -19,6 +19,8 @@ namespace HedgeWizard.Tests
         public void KeysReachTheStreamsFocusAndTheMenuAndDialogLayersFirst()
         {
             var log = new List<string>();
+            Control menuBefore = GUI.GetFocus(FocusStream.Menu), dialogBefore = GUI.GetFocus(FocusStream.GameDialogFocus);
+            GUI.SetFocus(FocusStream.Menu | FocusStream.GameDialogFocus, null);
             Control before = GUI.GetFocus(FocusStream.Keyboard);
             Control game = KeyRecorder(log, "game"), pad = KeyRecorder(log, "pad"), dialog = KeyRecorder(log, "dialog"), menu = KeyRecorder(log, "menu");
             GUI.SetFocus(FocusStream.All, game);
@@ -46,6 +48,8 @@ namespace HedgeWizard.Tests
             pad.Enabled = false;
             Assert.Null(GUI.GetFocus(FocusStream.GamePad2));
             GUI.SetFocus(FocusStream.All, before);
+            GUI.SetFocus(FocusStream.GameDialogFocus, dialogBefore);
+            GUI.SetFocus(FocusStream.Menu, menuBefore);
         }
 
         [Fact]

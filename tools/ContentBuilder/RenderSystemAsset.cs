@@ -216,6 +216,7 @@ static class RenderSystemAsset
                 penX += w + 1;
                 rowHeight = Math.Max(rowHeight, h);
             }
+            characters.Add(new('\n', name + "-32", 0, 0, 0)); // RenderSystem draws each line's break too: blank, no advance
             fonts.Add(new(name, (int)Math.Ceiling((ascent - descent + lineGap) * scale), (int)Math.Ceiling((ascent - descent) * scale), characters));
         }
         int atlasHeight = (penY + rowHeight + 1 + 3) & ~3;
