@@ -84,7 +84,7 @@ namespace GUISystem
 						
 						parentControl.childControls.Remove(this);
 
-						if ( GetFlag ( ControlFlags1.NeedsControlAddRemoveNotification ) )
+						if ( parentControl.GetFlag ( ControlFlags1.NeedsControlAddRemoveNotification ) )
 							parentControl.OnRemoveChild ( this );
 
 						parentControl = null;
@@ -107,7 +107,7 @@ namespace GUISystem
 
 						parentControl.childControls.Add(this);
 
-						if ( GetFlag ( ControlFlags1.NeedsControlAddRemoveNotification ) )
+						if ( parentControl.GetFlag ( ControlFlags1.NeedsControlAddRemoveNotification ) )
 							parentControl.OnAddChild ( this );
 
 						PushDownTopLevelControl(parentControl.topLevelControl);
@@ -190,6 +190,7 @@ namespace GUISystem
 			if (topLevelControl != tlc)
 			{
 				topLevelControl = tlc;
+				if (tlc != null) { VisualListValid = true; Invalidate(); } // as Parent does: children built before attaching render too
 				
 				// Recursive call--pass it on to the children.
 				foreach ( Control c in ChildControls )

@@ -216,12 +216,12 @@ namespace GUISystem
 
             if (iPlayerIndex == 0)  // must be a keyboard event
             {
-                foreach (var key in keyDownKeys)
+                foreach (var key in keysPressedLastFrame)  // the keys held now: the locks toggle when newly down, the modifiers hold
                 {
                     switch (key)
                     {
-                        case GuiKeys.CapsLock: capsLockState = !capsLockState; break;
-                        case GuiKeys.NumLock: numLockState = !numLockState; break;
+                        case GuiKeys.CapsLock: if (keyDownKeys.Contains(key)) capsLockState = !capsLockState; break;
+                        case GuiKeys.NumLock: if (keyDownKeys.Contains(key)) numLockState = !numLockState; break;
                         case GuiKeys.RightShift: case GuiKeys.LeftShift: shiftState = true; break;
                         case GuiKeys.RightControl: case GuiKeys.LeftControl: ctrlState = true; break;
                         case GuiKeys.RightAlt: case GuiKeys.LeftAlt: altState = true; break;
