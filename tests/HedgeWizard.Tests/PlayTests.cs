@@ -153,12 +153,19 @@ namespace HedgeWizard.Tests
                 TestGame.Press(GuiKeys.Space);
                 game.Frames(5);
                 Assert.NotNull(game.loop.lostString);
+                TestGame.Press(GuiKeys.Escape);           // BACK: the menu, and B closes it again
+                Assert.NotNull(StartMenu.showingMenu);
+                TestGame.Press(GuiKeys.B);
+                Assert.Null(StartMenu.showingMenu);
 
-                TestGame.Press(GuiKeys.C);
+                TestGame.Press(GuiKeys.C);                // LEFT TRIGGER: back in time
                 game.FinishCreation();
+                game.Frames(30);
                 Assert.Null(game.loop.lostString);
                 Assert.Equal(WSquare.StructureType.Tower, game.world.getSquare(5, 10).structure);
                 Assert.NotEqual(WSquare.TerrainType.Mountain, game.world.getSquare(5, 10).terrain);
+                TestGame.Press(GuiKeys.Space);            // and play on from there
+                Assert.False(game.loop.paused);
             });
         }
     }

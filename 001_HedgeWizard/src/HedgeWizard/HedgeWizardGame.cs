@@ -474,7 +474,8 @@ namespace HedgeWizard
             if (Input.isKey(e.Key, GuiKeys.XboxBack))
             {
                 bool wasPaused = loop.paused;
-                loop.pause();
+                if (!wasPaused)
+                    loop.pause();
                 new StartMenu(this, wasPaused).Show();
             }
             else if (Input.isKey(e.Key, GuiKeys.XboxStart))
