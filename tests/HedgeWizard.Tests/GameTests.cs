@@ -36,14 +36,14 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                StartLevel(game, 1);
+                StartLevel(game, 2);   // the maze: tower at (5,10), a peasant at (8,10), gold at (20,10), forest at (12,4)
                 Assert.True(game.loop.paused);
                 Assert.Equal(44, game.world.tiles.Count);
                 Assert.Equal(21, game.world.tiles[0].Count);
                 Assert.Equal(WSquare.StructureType.Tower, game.world.getSquare(5, 10).structure);
                 Assert.Equal(WSquare.EffectType.Gold, game.world.getSquare(20, 10).resource);
                 Assert.Single(game.world.peasants);
-                Assert.Equal(1, game.currentLevel);
+                Assert.Equal(2, game.currentLevel);
 
                 game.world.getSquare(12, 4).addEffect(WSquare.EffectType.Fire);
                 game.Frames(5);
@@ -82,20 +82,20 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                StartLevel(game, 1);
-                game.achievements.highestLevel = 0;
+                StartLevel(game, 2);
+                game.achievements.highestLevel = 1;
                 game.achievements.skippedLevels = new System.Collections.Generic.List<int>();
 
-                TestGame.Press(GuiKeys.Escape);            // Back opens the menu on the current level
+                TestGame.Press(GuiKeys.Escape);            // Back opens the menu on the current level, 2
                 Assert.NotNull(StartMenu.showingMenu);
                 TestGame.Press(GuiKeys.Right);
-                TestGame.Press(GuiKeys.Right);            // level 3 is past highest + 2: the selection stays on 2
+                TestGame.Press(GuiKeys.Right);            // level 4 is past highest + 2: the selection stays on 3
                 TestGame.Press(GuiKeys.Back);             // start the selected level
                 game.FinishCreation();
 
                 Assert.Null(StartMenu.showingMenu);
-                Assert.Equal(2, game.currentLevel);
-                Assert.Equal(new[] { 1 }, game.achievements.skippedLevels);
+                Assert.Equal(3, game.currentLevel);
+                Assert.Equal(new[] { 2 }, game.achievements.skippedLevels);
             });
         }
     }

@@ -7,10 +7,10 @@ namespace HedgeWizard.Tests
     /// <summary>Play through the game's own key handlers (keyboard keys through Input's pad map).</summary>
     public class PlayTests
     {
-        // level 1: tower at (5,10), a peasant at (8,10), gold at (20,10), forest at (12,4)
-        static void StartLevel1(HedgeWizard game, bool unpause)
+        // level 2, the maze: tower at (5,10), a peasant at (8,10), gold at (20,10), forest at (12,4)
+        static void StartMaze(HedgeWizard game, bool unpause)
         {
-            game.initNewGame(1, null, HedgeWizard.newGameType.freshStart);
+            game.initNewGame(2, null, HedgeWizard.newGameType.freshStart);
             game.FinishCreation();
             if (unpause)
                 TestGame.Press(GuiKeys.Space);
@@ -28,7 +28,7 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                StartLevel1(game, true);
+                StartMaze(game, true);
                 Peasant first = game.hud.mode;
                 float startX = first.loc.X;
                 TestGame.Hold(GuiKeys.F);                 // left stick right
@@ -43,6 +43,9 @@ namespace HedgeWizard.Tests
                 Assert.Same(second, game.hud.mode);
 
                 game.graph.cursorLoc = new Vector2(33.5f, 12.5f);
+                TestGame.Press(GuiKeys.RightControl);     // the maze's tutorial allows no waypoints
+                Assert.Empty(second.route);
+                game.world.tutorial.allowWaypoints = true;
                 TestGame.Press(GuiKeys.RightControl);     // left bumper: a waypoint at the wand
                 Assert.Equal(game.world.getSquare(33, 12), Assert.Single(second.route).square);
                 TestGame.Press(GuiKeys.RightAlt);         // right bumper: the waypoints go
@@ -55,7 +58,7 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                StartLevel1(game, false);
+                StartMaze(game, false);
                 TestGame.Hold(GuiKeys.OemPeriod);         // right stick right moves the wand, also while paused
                 game.Frames(20);
                 TestGame.Release(GuiKeys.OemPeriod);
@@ -75,7 +78,7 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                StartLevel1(game, true);
+                StartMaze(game, true);
                 TestGame.Hold(GuiKeys.V);
                 game.Frames(2);
                 Assert.True(game.loop.fastTime);
@@ -92,7 +95,7 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                StartLevel1(game, false);
+                StartMaze(game, false);
                 CastEarthAt(game, 15, 15);
                 CastEarthAt(game, 16, 15);
                 Assert.Equal(2, game.oldWorlds.Count);
@@ -125,8 +128,8 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                StartLevel1(game, true);
-                game.achievements.highestLevel = 0;
+                StartMaze(game, true);
+                game.achievements.highestLevel = 1;
                 Peasant peasant = game.hud.mode;
                 peasant.loc = new Vector2(6.2f, 10.5f);
                 peasant.carrying = WSquare.EffectType.Gold;
@@ -134,11 +137,11 @@ namespace HedgeWizard.Tests
                 game.Frames(20);
                 TestGame.Release(GuiKeys.S);
                 Assert.NotNull(game.loop.wonString);
-                Assert.Equal(1, game.achievements.highestLevel);
+                Assert.Equal(2, game.achievements.highestLevel);
 
                 TestGame.Press(GuiKeys.Space);
                 game.FinishCreation();
-                Assert.Equal(2, game.currentLevel);
+                Assert.Equal(3, game.currentLevel);
             });
         }
 
@@ -147,7 +150,7 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                StartLevel1(game, false);
+                StartMaze(game, false);
                 CastEarthAt(game, 20, 15);
                 CastEarthAt(game, 5, 10);                 // a mountain on the tower
                 TestGame.Press(GuiKeys.Space);

@@ -9,6 +9,7 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
+                game.returnToSplashScreen();   // no level's tutorial steering the music
                 int exceptions = SoundManager.playNewExceptions.Count;
                 SoundRecord burn = game.sounds.ensureSound("Burn");
                 burn.playNew(false);
