@@ -146,6 +146,19 @@ namespace HedgeWizard.Tests
         }
 
         [Fact]
+        public void ABuriedVillageIsNoLongerOne()
+        {
+            TestGame.Run(game =>
+            {
+                game.initNewGame(4, null, HedgeWizard.newGameType.freshStart);   // Shaky Ground: one village, at (4,4)
+                game.FinishCreation();
+                Assert.Single(game.world.villageSquares);
+                CastEarthAt(game, 4, 4);
+                Assert.Empty(game.world.villageSquares);
+            });
+        }
+
+        [Fact]
         public void ALostLevelGoesBackInTime()
         {
             TestGame.Run(game =>

@@ -959,6 +959,7 @@ namespace HedgeWizard
                 main.loop.setLostString("The gold got buried by a mountain!", tiles[x][y]);
             }
             tiles[x][y].structure = WSquare.StructureType.None;
+            _villageSquares = null; // a buried village is no longer one
             tiles[x][y].resource = WSquare.EffectType.None;
             tiles[x][y].removeEffect(WSquare.EffectType.Fire);
             tiles[x][y].removeEffect(WSquare.EffectType.Water);
