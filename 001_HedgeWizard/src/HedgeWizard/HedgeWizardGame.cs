@@ -256,9 +256,6 @@ namespace HedgeWizard
                 world.tutorial.stop(this);
             }
             destroyLevel();
-            oldWorlds.Clear();
-            currWorldPreview = newWorldPreview = -1;
-            worldSwap = null;
             world = null;
             sounds.stopAllSounds();
             clearCurrentPlayer();
@@ -314,8 +311,14 @@ namespace HedgeWizard
             return graph != null && graph.createPhase != -1;
         }
 
+        /// <summary>
+        /// Takes the level off the screen with its time-travel history.
+        /// </summary>
         void destroyLevel()
         {
+            oldWorlds.Clear();
+            currWorldPreview = newWorldPreview = -1;
+            worldSwap = null;
             if (loop != null)
             {
                 loop.Destroy();
@@ -350,9 +353,6 @@ namespace HedgeWizard
             }
             else
             {
-                oldWorlds.Clear();
-                currWorldPreview = newWorldPreview = -1;
-                worldSwap = null;
                 destroyLevel();
                 oldGraph = null;
             }
