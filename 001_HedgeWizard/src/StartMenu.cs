@@ -39,7 +39,7 @@ namespace HedgeWizard
 			buttonImage.Parent = buttonContainer;
 
 			GUISystem.LabelControl buttonText = new GUISystem.LabelControl(" " + text);
-			buttonText.TextLayout = GUISystem.ContentLayout.MiddleLeft;
+			buttonText.TextLayout = GUISystem.ContentLayout.Fitted;
 			buttonText.Parent = buttonContainer;
 			buttonText.Font = GUISystem.RenderSystem.GetFontByName(HedgeWizard.ft_smallTextBold);
 			buttonText.StandardColor = Color.White;

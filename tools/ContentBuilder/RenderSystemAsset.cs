@@ -52,7 +52,6 @@ static class RenderSystemAsset
         ("altar", 0xC850C8FF, "24x24 Altar Altar-a0..10"),
         ("village", 0xBE783CFF, "24x20 Village Village-1..3"),
         ("bridge", 0x785028FF, "30x12 bridge-horizontal 12x30 bridge-vertical"),
-        ("select", 0xFFFFFF6E, "30x30 squareSelect"),
         ("lost", 0xDC282878, "30x30 lostHighlight"),
         ("windArea", 0xAAE6F05A, "150x150 windOverlay"),
         ("rainArea", 0x285ADC6E, "30x30 rainMove eff-Rain 40x40 soggy-0..2"),
@@ -97,6 +96,10 @@ static class RenderSystemAsset
                     glyphs.Add(new(token, "ph-" + texture, 0, 0, w, h));
             }
         }
+        // WorldGraph draws squareSelect at the selected square's position plus (-30, -21): a 90x72 glyph marking only the 30x30 square at its centre.
+        textures.Add(("ph-select", 90, 72, Enumerable.Range(0, 90 * 72)
+            .SelectMany(i => i % 90 is >= 30 and < 60 && i / 90 is >= 21 and < 51 ? Premultiply(0xFFFFFF6E) : new byte[4]).ToArray()));
+        glyphs.Add(new("squareSelect", "ph-select", 0, 0, 90, 72));
         // River tiles: base + "-" + the connectors N,S,E,W (strength 1 or 2) that are present, comma-separated.
         foreach (var (riverBase, texture) in new[] { ("river", "ph-river"), ("river-dry", "ph-riverDry") })
             for (int i = 0; i < 81; i++)
