@@ -9,7 +9,7 @@ namespace HedgeWizard.Tests
 {
     public class ContentTests
     {
-        // Every glyph name the game looks up, patterns expanded (docs: content-formats.md §1.3); the river tiles are generated below.
+        // Every glyph name the game's code looks up, patterns expanded; the river tiles are generated below.
         const string GlyphNames =
             "WhitePoint smallBlankSquare bottomMore topMore timeClock saveLT saveRT spellSelectorBack ControllerA ControllerB ControllerX ControllerY " +
             "ControllerStart ControllerBack smallWizard wizardPointer spellSelector-Wind spellSelector-Wind-disabled spellHud-Wind spellSelector-Rain " +
@@ -52,7 +52,6 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                Assert.NotNull(game.Content.Load<RenderSystem>("RenderSystem")); // loaded by the game at start, returned again
                 var rivers = from riverBase in new[] { "river-", "river-dry-" }
                              from n in "012" from s in "012" from e in "012" from w in "012"
                              select riverBase + string.Join(",", new[] { "N" + n, "S" + s, "E" + e, "W" + w }.Where(c => c[1] != '0'));

@@ -60,6 +60,10 @@ namespace HedgeWizard.Tests
                     TestGame.Press(GuiKeys.Space);         // Start: unpause, or skip the intro story
                 game.Frames(10);
                 Assert.Same(tutorial, game.world.tutorial);
+                if (tutorial is TutorialSecret)
+                    Assert.False(game.loop.paused);        // no phases: its first frame unpauses the level, which plays itself
+                else
+                    Assert.True(tutorial.currPhase > 0);   // the game's frames drove the tutorial past its first phase
                 Assert.Equal(level, game.currentLevel);
             });
         }

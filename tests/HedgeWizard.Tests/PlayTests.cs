@@ -59,10 +59,11 @@ namespace HedgeWizard.Tests
             TestGame.Run(game =>
             {
                 StartMaze(game, false);
+                float startX = game.graph.cursorLoc.X;
                 TestGame.Hold(GuiKeys.OemPeriod);         // right stick right moves the wand, also while paused
                 game.Frames(20);
                 TestGame.Release(GuiKeys.OemPeriod);
-                Assert.True(game.graph.cursorLoc.X > 6);
+                Assert.True(game.graph.cursorLoc.X > startX);
 
                 CastEarthAt(game, 15, 15);
                 Assert.Equal(WSquare.TerrainType.Mountain, game.world.getSquare(15, 15).terrain);

@@ -28,7 +28,7 @@ static class XactWriter
         ("DopplerPitchScalar", 13, 1, 0, 4), ("OrientationAngle", 13, 0, -180, 180),
     };
 
-    // Every cue the game plays (content-formats.md §1.5): bank, category, tone length, whether XACT loops it.
+    // Every cue the game's code plays: bank, category, tone length, whether XACT loops it.
     // paused/unpaused/endingMusic are background loops (played with loop=true and cross-faded by category volume);
     // endingMusic-intro must end, since SoundRecord chains it into endingMusic when it stops.
     static readonly (string Bank, string Category, int Ms, bool Loop, string Names)[] Groups =
