@@ -655,7 +655,7 @@ namespace HedgeWizard
             }
             if (currWorldPreview == -1)
             {
-                oldWorlds.Add(new SavedWorld(this));
+                saveWorld();
                 currWorldPreview = oldWorlds.Count - 1;
             }
             jumpToWorld(currWorldPreview - 1);
