@@ -5,12 +5,6 @@ namespace HedgeWizard.Tests
 {
     public class GameTests
     {
-        static void StartLevel(HedgeWizard game, int level)
-        {
-            game.initNewGame(level, null, HedgeWizard.newGameType.freshStart);
-            game.FinishCreation();
-        }
-
         [Fact]
         public void StartOnTheTitleScreenOpensTheMenu()
         {
@@ -36,7 +30,7 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                StartLevel(game, 2);   // the maze: tower at (5,10), a peasant at (8,10), gold at (20,10), forest at (12,4)
+                game.StartLevel(2);   // the maze: tower at (5,10), a peasant at (8,10), gold at (20,10), forest at (12,4)
                 Assert.True(game.loop.paused);
                 Assert.Equal(44, game.world.tiles.Count);
                 Assert.Equal(21, game.world.tiles[0].Count);
@@ -82,7 +76,7 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                StartLevel(game, 2);
+                game.StartLevel(2);
                 game.achievements.highestLevel = 1;
                 game.achievements.skippedLevels = new System.Collections.Generic.List<int>();
 

@@ -13,12 +13,6 @@ namespace HedgeWizard.Tests
 
         public static IEnumerable<object[]> Levels => Enumerable.Range(1, LevelCount).Select(level => new object[] { level });
 
-        static void StartLevel(HedgeWizard game, int level)
-        {
-            game.initNewGame(level, null, HedgeWizard.newGameType.freshStart);
-            game.FinishCreation();
-        }
-
         [Fact]
         public void EveryLevelLoadsItsOwnTutorialOnA44By21Map()
         {
@@ -28,7 +22,7 @@ namespace HedgeWizard.Tests
                 var tutorials = new List<Type>();
                 for (int level = 1; level <= LevelCount; level++)
                 {
-                    StartLevel(game, level);
+                    game.StartLevel(level);
                     Assert.Equal(44, game.world.tiles.Count);
                     Assert.All(game.world.tiles, column => Assert.Equal(21, column.Count));
                     Assert.IsAssignableFrom<Tutorial>(game.world.tutorial);
@@ -75,7 +69,7 @@ namespace HedgeWizard.Tests
             {
                 int ending = LevelCount - 1;
                 game.clearCurrentPlayer();
-                StartLevel(game, ending);
+                game.StartLevel(ending);
                 game.Frames(5);
 
                 TestGame.Press(GuiKeys.Back);              // Back asks for the secret code

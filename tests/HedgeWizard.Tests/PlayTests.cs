@@ -10,8 +10,7 @@ namespace HedgeWizard.Tests
         // level 2, the maze: tower at (5,10), a peasant at (8,10), gold at (20,10), forest at (12,4)
         static void StartMaze(HedgeWizard game, bool unpause)
         {
-            game.initNewGame(2, null, HedgeWizard.newGameType.freshStart);
-            game.FinishCreation();
+            game.StartLevel(2);
             if (unpause)
                 TestGame.Press(GuiKeys.Space);
         }
@@ -151,8 +150,7 @@ namespace HedgeWizard.Tests
         {
             TestGame.Run(game =>
             {
-                game.initNewGame(4, null, HedgeWizard.newGameType.freshStart);   // Shaky Ground: one village, at (4,4)
-                game.FinishCreation();
+                game.StartLevel(4);                       // Shaky Ground: one village, at (4,4)
                 Assert.Single(game.world.villageSquares);
                 CastEarthAt(game, 4, 4);
                 Assert.Empty(game.world.villageSquares);

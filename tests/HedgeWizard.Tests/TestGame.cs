@@ -65,6 +65,13 @@ namespace HedgeWizard.Tests
                 game.RunOneFrame();
         }
 
+        /// <summary>Starts the level afresh, as the menu does, and builds its world graph.</summary>
+        public static void StartLevel(this HedgeWizard game, int level)
+        {
+            game.initNewGame(level, null, HedgeWizard.newGameType.freshStart);
+            game.FinishCreation();
+        }
+
         /// <summary>Runs frames until the world graph is built.</summary>
         public static void FinishCreation(this HedgeWizard game)
         {
