@@ -248,7 +248,12 @@ static class Effects
                     rgba.AsSpan((y * size + x) * 4, 4).Fill(v);
                     rgba[(y * size + x) * 4 + 3] = 255;
                 }
-            Xnb.Png(Path.Combine(outDir, "InfluenceGridTexture" + (mip == 0 ? "" : "_mip" + mip) + ".png"), size, size, rgba);
+            Xnb.Write(Path.Combine(outDir, "InfluenceGridTexture" + (mip == 0 ? "" : "_mip" + mip) + ".xnb"),
+                ["Microsoft.Xna.Framework.Content.Texture2DReader"], w =>
+                {
+                    w.Write7BitEncodedInt(1);
+                    Xnb.Texture(w, size, size, rgba);
+                });
         }
     }
 
