@@ -249,7 +249,8 @@ namespace HedgeWizard
                 lastAnimationIndex = animations.Count - 1;
             }
 
-            if (animations[lastAnimationIndex].delayAfter > amountDelayed) {
+            if (loopAnim && animations[lastAnimationIndex].delayAfter > amountDelayed) {
+                currAnimation = lastAnimationIndex; // the delay after it is waited out, then the chain advances to this one
                 delayingAfterAnim = true;
             } else {
                 delayingAfterAnim = false;
@@ -882,9 +883,7 @@ namespace HedgeWizard
                         crInfo.startAngle =  Math.Asin((controlLoc.Y - center.Y) / crInfo.radius);
                         if (crInfo.startAngle == 0 && controlLoc.X < center.X) {
                             crInfo.startAngle += Math.PI;
-                        }
-
-                        if (controlLoc.Y - center.Y < 0) {
+                        } else if (controlLoc.X - center.X < 0) {
                             crInfo.startAngle = Math.PI - crInfo.startAngle;
                         }
 

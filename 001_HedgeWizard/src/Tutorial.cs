@@ -330,7 +330,7 @@ namespace HedgeWizard
 					anim.runDuringGamePause = true;
 					main.graph.animan.addAnimation(anim);
 				}
-				if(hearts == null && timeInPhase(time) > 8000) {
+				if(hearts == null && timeInPhase(time) > 8000 && timeInPhase(time) <= 32000) {
 					hearts = new ImageControl("story-heart");
 					hearts.Parent = overlay;
 					hearts.Location = new Point(755, 96);
@@ -338,7 +338,7 @@ namespace HedgeWizard
 					anim.runDuringGamePause = true;
 					main.graph.animan.addAnimation(anim);
 				}
-				if(wizard == null && timeInPhase(time) > 18800) {
+				if(wizard == null && timeInPhase(time) > 18800 && timeInPhase(time) <= 32000) {
 					wizard = new ImageControl("story-wizard");
 					wizard.Parent = overlay;
 					wizard.Location = new Point(510, 150);
@@ -347,7 +347,7 @@ namespace HedgeWizard
 					main.graph.animan.addAnimation(anim);
 					hearts.BringToFront();
 				}
-				if(gold == null && timeInPhase(time) > 26800) {
+				if(gold == null && timeInPhase(time) > 26800 && timeInPhase(time) <= 32000) {
 					gold = new ImageControl("story-giantGold");
 					gold.Parent = overlay;
 					gold.Location = new Point(wizard.Location.X, wizard.Location.Y);
@@ -569,14 +569,14 @@ namespace HedgeWizard
 		public override bool allowKeyPress(HedgeWizard main, GuiKeys key)
 		{
 			if(currPhase == 2) {
-				if(Input.isKey(key, GuiKeys.RightTrigger)) {
+				if(Input.isKey(key, GuiKeys.LeftTrigger)) {
 					readyForNextSound = true;
 				}
 				return true;
 			} else if(currPhase == 3) {
 				if(Input.isKey(key, GuiKeys.StartButton)) {
 					return false;
-				} else if(Input.isKey(key, GuiKeys.LeftTrigger)) {
+				} else if(Input.isKey(key, GuiKeys.RightTrigger)) {
 					readyForNextSound = true;
 				}
 				return true;

@@ -187,22 +187,35 @@ namespace HedgeWizard
                 Grow();
             }
             int index = (int)key % m_hash.Length;
-            while (true)
+            int freeIndex = -1; // the first removed slot, taken unless the key is found further on
+            for (int probes = 0; probes < m_hash.Length; probes++)
             {
-                if (m_hash[index].state != 1)
+                if (m_hash[index].state == 0)
                 {
                     break;
                 }
-                if (m_hash[index].key == key)
+                if (m_hash[index].state == 2)
+                {
+                    if (freeIndex == -1)
+                    {
+                        freeIndex = index;
+                    }
+                }
+                else if (m_hash[index].key == key)
                 {
                     if (dupKeyThrow)
                     {
                         throw new ArgumentException("Duplicate key");
                     }
                     m_entries--;
+                    freeIndex = index;
                     break;
                 }
                 index = (index + 1) % m_hash.Length;
+            }
+            if (freeIndex != -1)
+            {
+                index = freeIndex;
             }
             m_entries++;
             m_hash[index].key = key;

@@ -23,7 +23,7 @@ namespace HedgeWizard
 
         public static bool levelExists(int level)
         {
-            return level < levelFileNames.Count;
+            return level <= levelFileNames.Count;
         }
 
         public static string getLevelMetdataFN(int level)

@@ -142,7 +142,11 @@ namespace HedgeWizard
                     {
                         if (rr.square != square && rr.square != theirRR.previousRR.square)
                         {
-                            addNextRR(new RiverRecord(rr.square, this));
+                            if (beforeRR.nextRRs == null)
+                            {
+                                beforeRR.nextRRs = new List<RiverRecord>();
+                            }
+                            beforeRR.addNextRR(new RiverRecord(rr.square, beforeRR));
                         }
                     }
                 }

@@ -290,8 +290,8 @@ namespace HedgeWizard
                 // try to spread to new squares
                 if (toDistribute > 0 && i == squares.Count - 1) // if last square 
                 {
-                    // do this until we have new squares or we ran out of water
-                    while (true)
+                    // do this until we have new squares, or the radius takes in the whole map
+                    while (radius <= 100)
                     {
                         List<WSquare> newWC = new List<WSquare>();
                         radius += radiusInc;

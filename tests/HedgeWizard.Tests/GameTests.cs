@@ -92,5 +92,15 @@ namespace HedgeWizard.Tests
                 Assert.Equal(new[] { 2 }, game.achievements.skippedLevels);
             });
         }
+
+        [Fact]
+        public void RomanNumeralsUseSubtractivePairs()
+        {
+            Assert.Equal("XL", util.romanNumeral(40));
+            Assert.Equal("XLIX", util.romanNumeral(49));
+            Assert.Equal("CD", util.romanNumeral(400));
+            Assert.Equal("MCMXCIV", util.romanNumeral(1994));
+            Assert.Equal("VIII", util.romanNumeral(8));
+        }
     }
 }

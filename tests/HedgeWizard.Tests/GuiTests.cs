@@ -90,5 +90,20 @@ namespace HedgeWizard.Tests
             Assert.False(chars.ContainsKey('!'));
             Assert.Throws<System.ArgumentException>(() => chars.Add(' ', 0));
         }
+
+        [Fact]
+        public void DictionariesSetAKeyPastARemovedOneInItsPlace()
+        {
+            // Fire and Zombie share a bucket of the first table; Fire goes, then Zombie is set again
+            var effects = new EffectTypeDictionary<int>();
+            effects.Add(WSquare.EffectType.Fire, 1);
+            effects.Add(WSquare.EffectType.Zombie, 2);
+            effects.Remove(WSquare.EffectType.Fire);
+            effects[WSquare.EffectType.Zombie] = 3;
+            Assert.Equal(1, effects.Count);
+            Assert.Throws<System.ArgumentException>(() => effects.Add(WSquare.EffectType.Zombie, 4));
+            effects.Remove(WSquare.EffectType.Zombie);
+            Assert.False(effects.ContainsKey(WSquare.EffectType.Zombie));
+        }
     }
 }

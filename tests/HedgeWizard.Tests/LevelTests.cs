@@ -34,7 +34,8 @@ namespace HedgeWizard.Tests
                 Assert.Equal(typeof(TutorialEnding), tutorials[LevelCount - 2]);
                 Assert.Equal(typeof(TutorialSecret), tutorials.Last());
                 Assert.Equal("Secret Level!", LevelLoader.getLevelTitle(LevelCount));
-                Assert.False(LevelLoader.levelExists(LevelCount));   // the menu never lists it
+                Assert.True(LevelLoader.levelExists(LevelCount));    // levels count from 1: the last file is a level too
+                Assert.False(LevelLoader.levelExists(LevelCount + 1));
             });
         }
 
@@ -83,6 +84,51 @@ namespace HedgeWizard.Tests
                 Assert.Equal(ending + 1, game.currentLevel);
                 Assert.Equal("Secret Level!", game.world.title);
                 Assert.IsType<TutorialSecret>(game.world.tutorial);
+            });
+        }
+
+        [Fact]
+        public void TheStoryFadesOutOnceAndTheTimeTutorialFollowsItsTriggers()
+        {
+            TestGame.Run(game =>
+            {
+                game.initNewGame(1, null, HedgeWizard.newGameType.freshStart);   // the story's times are the test's own
+                var story = (TutorialBasic)game.world.tutorial;
+                var overlay = (GUISystem.Control)typeof(TutorialBasic).GetField("overlay", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(story);
+                var start = System.TimeSpan.FromHours(1);
+                var pictures = new System.Collections.Generic.List<int>();
+                foreach (int ms in new[] { 0, 1, 2, 30000, 33000, 33100, 33200 })   // into the story, then past its fade at 32 s
+                {
+                    story.update(game, new Microsoft.Xna.Framework.GameTime(start + System.TimeSpan.FromMilliseconds(ms), System.TimeSpan.FromMilliseconds(100)));
+                    pictures.Add(overlay.ChildCount);
+                }
+                Assert.Equal(1, story.currPhase);
+                Assert.Equal(pictures[4], pictures[6]);       // the faded pictures are not made again
+
+                game.StartLevel(3);                            // Second Chances
+                Tutorial tutorial = game.world.tutorial;
+                void RunToPhase(int phase)
+                {
+                    for (int i = 0; i < 400 && tutorial.currPhase < phase; i++)
+                        game.Frames(5);
+                    Assert.Equal(phase, tutorial.currPhase);
+                }
+                RunToPhase(1);
+                TestGame.Press(GuiKeys.Space);
+                game.world.peasants[0].loc += new Microsoft.Xna.Framework.Vector2(3, 0);   // "Unpause and move your peasant!"
+                RunToPhase(2);
+                for (int i = 0; i < 200; i++)                 // ten seconds of play: the level keeps snapshots
+                    game.loop.tick(new Microsoft.Xna.Framework.GameTime(System.TimeSpan.Zero, System.TimeSpan.FromMilliseconds(50)));
+                TestGame.Press(GuiKeys.Space);
+                TestGame.Press(GuiKeys.C);                     // "Press left trigger to go backwards in time"
+                game.FinishCreation();
+                RunToPhase(3);
+                TestGame.Press(GuiKeys.V);                     // "Press right trigger to go forwards in time"
+                game.FinishCreation();
+                RunToPhase(4);
+                TestGame.Press(GuiKeys.Space);                 // "Press start to resume from this point"
+                Assert.False(game.loop.paused);
+                Assert.Equal(-1, game.currWorldPreview);
             });
         }
     }

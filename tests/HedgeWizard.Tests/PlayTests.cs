@@ -183,5 +183,102 @@ namespace HedgeWizard.Tests
                 Assert.False(game.loop.paused);
             });
         }
+
+        [Fact]
+        public void AnimationsCircleFromWhereTheyStandAndChainInOrder()
+        {
+            TestGame.Run(game =>
+            {
+                var still = new GameTime(System.TimeSpan.Zero, System.TimeSpan.Zero);
+                var parent = new GUISystem.Control();
+                var upperRight = new GUISystem.Control { Bounds = new Rectangle(51, 18, 10, 10) };   // centre (56,23), around (46,33)
+                var lowerLeft = new GUISystem.Control { Bounds = new Rectangle(31, 38, 10, 10) };
+                upperRight.Parent = parent;
+                lowerLeft.Parent = parent;
+                new CirclingAnimation(parent, 5000, new Point(46, 33)).Update(still);
+                Assert.Equal(new Point(51, 18), upperRight.Location);
+                Assert.Equal(new Point(31, 38), lowerLeft.Location);
+
+                // a looping chain waits out the delay after its last animation, then starts with its first
+                var animan = new AnimationManager();
+                var first = new TimeWastingAnimation(10000);
+                var second = new TimeWastingAnimation(10000);
+                var chain = new ChainedAnimation(true);
+                chain.addAnimation(first, 0);
+                chain.addAnimation(second, 100);
+                animan.addAnimation(chain);
+                var frame = new GameTime(System.TimeSpan.Zero, System.TimeSpan.FromMilliseconds(50));
+                for (int i = 0; i < 5; i++)
+                    animan.Update(frame, false);
+                Assert.True(first.isRunning());
+                Assert.False(second.isRunning());
+
+                // a removal that asks for another removal
+                var other = new TimeWastingAnimation(10000);
+                animan.addAnimation(other);
+                first.removeEvent = () => animan.removeAnimation(other);
+                animan.removeAnimation(first);
+                animan.Update(frame, false);
+                Assert.False(other.isRunning());
+            });
+        }
+
+        [Fact]
+        public void RiversLoseAnEdgeSquareAndJoinThroughTheirBranches()
+        {
+            TestGame.Run(game =>
+            {
+                game.StartLevel(1);                       // the river runs off the map's left edge at (0,10)
+                Assert.NotNull(game.graph.getSquare(0, 10).riverTile);
+                game.world.setEarth(0, 10);
+                game.Frames(5);
+                Assert.Null(game.graph.getSquare(0, 10).riverTile);
+
+                // their river runs a -> b and a -> c; ours, joined at b, runs b -> a -> c
+                WSquare a = game.world.getSquare(5, 5), b = game.world.getSquare(5, 6), c = game.world.getSquare(6, 5);
+                var theirA = new RiverRecord(a, null) { nextRRs = new System.Collections.Generic.List<RiverRecord>() };
+                var theirB = new RiverRecord(b, theirA);
+                theirA.addNextRR(theirB);
+                theirA.addNextRR(new RiverRecord(c, theirA));
+                var ourB = new RiverRecord(b, null) { nextRRs = new System.Collections.Generic.List<RiverRecord>() };
+                ourB.addAllSquaresBefore(theirB);
+                RiverRecord ourA = Assert.Single(ourB.nextRRs);
+                Assert.Same(a, ourA.square);
+                Assert.Same(c, Assert.Single(ourA.nextRRs).square);
+            });
+        }
+
+        [Fact]
+        public void WindOnARainCloudsSquareAndWaterOverTheWholeMapKeepTheGameRunning()
+        {
+            TestGame.Run(game =>
+            {
+                StartMaze(game, true);
+                WSquare square = game.world.getSquare(15, 15);
+                square.addEffect(WSquare.EffectType.Rain);
+                square.addEffect(WSquare.EffectType.Wind);
+                game.loop.tick(new GameTime(System.TimeSpan.Zero, System.TimeSpan.FromMilliseconds(50)));
+                Vector2 drag = square.getEffect(WSquare.EffectType.Rain).rainMoveDelta;
+                Assert.False(float.IsNaN(drag.X) || float.IsNaN(drag.Y));
+
+                var center = new WaterCenter(game.world, game.world.getSquare(20, 10));
+                var spreading = System.Threading.Tasks.Task.Run(() =>
+                {
+                    for (int i = 0; i < 120; i++)           // each update takes in one more ring, until the map is full
+                    {
+                        center.toDistribute = 1000000;
+                        center.update();
+                    }
+                });
+                Assert.True(spreading.Wait(30000));
+            });
+        }
+
+        [Fact]
+        public void PadButtonsTranslateBeforeAnyKeyIsRead()
+        {
+            typeof(Input).GetField("keyMap", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            Assert.Equal(GuiKeys.A, Input.transXboxToPC(GuiKeys.XboxA));
+        }
     }
 }

@@ -47,6 +47,7 @@ namespace HedgeWizard
         }
         public static GuiKeys transXboxToPC(GuiKeys key)
         {
+            populateKeyMap();
             if (keyMap.ContainsKey(key))
             {
                 return keyMap[key];
@@ -55,6 +56,7 @@ namespace HedgeWizard
         }
         public static GuiKeys transPCToXbox(GuiKeys key)
         {
+            populateKeyMap();
             if (allowKeyboardRemapping && reverseKeyMap.ContainsKey(key))
             {
                 return reverseKeyMap[key];

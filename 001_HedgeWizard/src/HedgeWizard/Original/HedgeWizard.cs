@@ -442,7 +442,7 @@ namespace HedgeWizard
 
             for (int i = 0; i < rnn.Length; i++)
             {
-                if (num >= rnn[i]) return rnn[i + 1];
+                if (num >= rnn[i]) return rnn[i + i % 2]; // the power of ten below the next larger numeral
             }
             throw new Exception("Shouldn't get here");
         }

@@ -1979,6 +1979,9 @@ namespace HedgeWizard {
         }
 
         private void resetRiverConnector(SquareRecord sr) {
+            if (sr == null) {
+                return;
+            }
             riverTile oldRiverTile = null;
             if (sr.riverTile != null) {
                 oldRiverTile = sr.riverTile;

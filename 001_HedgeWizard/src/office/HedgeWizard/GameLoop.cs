@@ -253,9 +253,9 @@ namespace HedgeWizard
 
         public void pause(string text, bool showDialog)
         {
-            if (world.tutorial != null && !world.tutorial.allowPausing())
+            if (!paused && world.tutorial != null && !world.tutorial.allowPausing())
             {
-                //never pause during tutorial.
+                //never pause during tutorial (a pause already in place, as after a time jump, is still shown).
                 return;
             }
             
@@ -456,8 +456,11 @@ namespace HedgeWizard
                             //Actually move the rain drag
                             double dist = Math.Sqrt(moveX * moveX + moveY * moveY);
                             double rate = elapsedTime / windBlowWait;
-                            eff.rainMoveDelta.X += (float)(moveX / dist * rate);
-                            eff.rainMoveDelta.Y += (float)(moveY / dist * rate);
+                            if (dist > 0)
+                            {
+                                eff.rainMoveDelta.X += (float)(moveX / dist * rate);
+                                eff.rainMoveDelta.Y += (float)(moveY / dist * rate);
+                            }
                             //This should be theoretically unnecessary because as getLocation reaches windRadius, these numbers get 0.
                             //AND this messed up the wind moving the cloud slightly
                             moveX = rainSquare.x + eff.rainMoveDelta.X - blowingSquare.x;

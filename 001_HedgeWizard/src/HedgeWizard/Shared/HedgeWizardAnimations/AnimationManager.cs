@@ -114,8 +114,9 @@ namespace HedgeWizard
                     this.animations.Add(animation);
                 }
                 this.animationsToAdd.Clear();
-                foreach (Animation animation2 in this.animationsToRemove)
+                for (int i = 0; i < this.animationsToRemove.Count; i++)
                 {
+                    Animation animation2 = this.animationsToRemove[i];
                     this.animations.Remove(animation2);
                     animation2.Destroy();
                     if (!destroying && (animation2.removeEvent != null))
