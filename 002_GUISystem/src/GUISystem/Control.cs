@@ -26,8 +26,8 @@ namespace GUISystem
 		/// <param name="layoutManager">Layout Manager to apply to this control</param>
 		public Control(LayoutManager layoutManager) : base()
 		{
-			this.LayoutManager = layoutManager;
 			Init();
+			this.LayoutManager = layoutManager;
 		}
 		
 		/// <summary>
@@ -116,7 +116,7 @@ namespace GUISystem
                         VisualListValid = true;
 						Invalidate();
 						
-						if (GetFlag (ControlFlags1.ChildHasLayoutManager | ControlFlags1.HasLayoutManager))
+						if (GetFlag (ControlFlags1.ChildHasLayoutManager) || GetFlag (ControlFlags1.HasLayoutManager))
 						{
 							SetChainHasLayoutManager();
 						}
@@ -441,6 +441,10 @@ namespace GUISystem
 			if (fChildContinue)
 			{
 				m_mouseState |= MouseState.InChildControl;
+			}
+			else
+			{
+				m_mouseState &= ~MouseState.InChildControl;
 			}
 		}
 		
@@ -1363,7 +1367,7 @@ namespace GUISystem
 		/// <param name="visualList">The list to add our commands to.</param>
 		protected virtual void UpdateVisualListBackground(List<RenderItem> visualList)
 		{
-			if (HasProperty(ControlProperty.ControlBackgroundRenderer))
+			if (BackgroundRenderer != null)
 			{
 				BackgroundRenderer.Render(this, visualList);
 			}
@@ -1867,7 +1871,7 @@ namespace GUISystem
 				throw new Exception("Invalidating Layout during Layout!");
 			}
 			
-			if (GetFlag ( ControlFlags1.ChildHasLayoutManager | ControlFlags1.HasLayoutManager ) )
+			if (GetFlag ( ControlFlags1.ChildHasLayoutManager ) || GetFlag ( ControlFlags1.HasLayoutManager ) )
 			{
 				AddToLayoutList();
 			}
@@ -2137,11 +2141,14 @@ namespace GUISystem
 			{
 				bool fChanged = (Enabled != value);
 				SetFlag(ControlFlags1.NotEnabled, !value);
-				if (GUI.Capture == this)
+				if (!value)
 				{
-					GUI.Capture = null;
+					if (GUI.Capture == this)
+					{
+						GUI.Capture = null;
+					}
+					GUI.ChangeFocusStreamsOfControl(this, null);
 				}
-				GUI.ChangeFocusStreamsOfControl(this, null);
 				if (fChanged)
 				{
 					OnEnabledChanged();

@@ -43,7 +43,7 @@ namespace GUISystem
 			}
 			int index = ( int )key % m_hash.Length;
 
-			while( true ) {
+			for( int probes = 0; probes < m_hash.Length; probes++ ) {
 				ControlPropertyDictionary<U>.KeyValuePair pair = m_hash[ index ];
 				switch( pair.state ) {
 					case 0: // end of linear probe
@@ -58,6 +58,8 @@ namespace GUISystem
 				}
 				index = ( index + 1 ) % m_hash.Length;
 			}
+			value = default( U );
+			return false;
 		}
 
 		/// <summary>
@@ -70,7 +72,7 @@ namespace GUISystem
 			if( m_entries == 0 ) return false;
 
 			int index = ( int )key % m_hash.Length;
-			while( true ) {
+			for( int probes = 0; probes < m_hash.Length; probes++ ) {
 				ControlPropertyDictionary<U>.KeyValuePair pair = m_hash[ index ];
 				switch( pair.state ) {
 					case 0: // end of linear probe
@@ -85,6 +87,7 @@ namespace GUISystem
 				}
 				index = ( index + 1 ) % m_hash.Length;
 			}
+			return false;
 		}
 
 		public bool ContainsKey( ControlProperty key ) {
@@ -126,13 +129,17 @@ namespace GUISystem
 			// Even if we grow, we still need to do this, because of the overload
 			int index = ( int )key % m_hash.Length;
 
-			// The grow above guarantees a free slot, so the probe always ends
+			// The grow above guarantees a slot not in use; a deleted one is taken unless the key is found further on
+			int freeIndex = -1;
 			bool fFound = false;
-			while( !fFound ) {
+			for( int probes = 0; !fFound && probes < m_hash.Length; probes++ ) {
 				switch( m_hash[ index ].state ) {
 					case 0:
-					case 2:
 						fFound = true;
+						break;
+					case 2:
+						if( freeIndex == -1 ) freeIndex = index;
+						index = ( index + 1 ) % m_hash.Length;
 						break;
 					case 1:
 						if( m_hash[ index ].key == key ) {
@@ -141,12 +148,14 @@ namespace GUISystem
 								--m_entries; // offset increase at bottom
 							}
 							fFound = true; // Dup key, but we don't care, so we always replace on exact collision.
+							freeIndex = index;
 						} else {
 							index = ( index + 1 ) % m_hash.Length;
 						}
 						break;
 				}
 			}
+			if( freeIndex != -1 ) index = freeIndex;
 
 			++m_entries;
 			m_hash[ index ].key = key;

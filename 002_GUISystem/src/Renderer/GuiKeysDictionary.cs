@@ -95,7 +95,7 @@ public class GuiKeysDictionary<U>
         int index = indexInitial;
 
         KeyValuePair kvp;
-        for (;;)
+        for (int probes = 0; probes < m_hash.Length; probes++)
         {
             kvp = m_hash[index];
 
@@ -112,6 +112,9 @@ public class GuiKeysDictionary<U>
 
             index = (index + 1) % m_hash.Length;
         }
+
+        value = default(U);
+        return false;
     }
 
     public Boolean Remove(GuiKeys key)
@@ -125,7 +128,7 @@ public class GuiKeysDictionary<U>
         int index = indexInitial;
 
         KeyValuePair kvp;
-        for (;;)
+        for (int probes = 0; probes < m_hash.Length; probes++)
         {
             kvp = m_hash[index];
 
@@ -142,6 +145,8 @@ public class GuiKeysDictionary<U>
 
             index = (index + 1) % m_hash.Length;
         }
+
+        return false;
     }
 
     public Boolean ContainsKey(GuiKeys key)
@@ -202,15 +207,23 @@ public class GuiKeysDictionary<U>
         //////////////////////////////////////////////////////////////////////////
 
         int index = ((int)key) % m_hash.Length;
+        int freeIndex = -1; // the first removed slot, taken unless the key is found further on
 
-        for (;;)
+        for (int probes = 0; probes < m_hash.Length; probes++)
         {
-            if (m_hash[index].state != 1)
+            if (m_hash[index].state == 0)
             {
                 break;
             }
 
-            if (m_hash[index].key == key)
+            if (m_hash[index].state == 2)
+            {
+                if (freeIndex == -1)
+                {
+                    freeIndex = index;
+                }
+            }
+            else if (m_hash[index].key == key)
             {
                 if (dupKeyThrow)
                 {
@@ -220,10 +233,16 @@ public class GuiKeysDictionary<U>
                 {
                     m_entries--;
                 }
+                freeIndex = index;
                 break;
             }
 
             index = (index + 1) % m_hash.Length;
+        }
+
+        if (freeIndex != -1)
+        {
+            index = freeIndex;
         }
 
         m_entries++;

@@ -124,11 +124,11 @@ namespace GUISystem
         {
             if (!m_fVertical)
             {
-                ctl.Width = size;
+                ctl.Height = size;
             }
             else
             {
-                ctl.Height = size;
+                ctl.Width = size;
             }
         }
         private void SetControlLocationNonStackDirection(Control ctl, int location)

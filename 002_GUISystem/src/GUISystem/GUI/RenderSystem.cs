@@ -715,7 +715,7 @@ namespace GUISystem
       }
       if (endPos + 1 > startPos)
       {
-        extents.Add(w += bitmapFont.DistanceBetweenChars(str[str.Length - 1], bitmapFont.DefaultCharacter));
+        extents.Add(w += bitmapFont.DistanceBetweenChars(str[endPos], bitmapFont.DefaultCharacter));
       }
 
       return w;
@@ -947,13 +947,12 @@ namespace GUISystem
       {
         ret = s_freeTypes[s_freeTypes.Count - 1];
         s_freeTypes.RemoveAt(s_freeTypes.Count - 1);
-        ret = (RenderItemType)((short)s_lastAssignedRenderItemType + 1);
       }
       else
       {
         ret = (RenderItemType)((short)s_lastAssignedRenderItemType + 1);
+        s_lastAssignedRenderItemType = ret;
       }
-      s_lastAssignedRenderItemType = ret;
       s_customRenderTypes.Add(ret, customDelegate);
 
       return ret;

@@ -33,7 +33,7 @@ namespace GUISystem
 
                 m_otherControl = value;
                 
-                Size = m_otherControl.Size;
+                Size = getZoomedSize();
 
                 otherControlBoundsChangedEvent = m_otherControl_BoundsChanged;
                 m_otherControl.BoundsChanged += otherControlBoundsChangedEvent;

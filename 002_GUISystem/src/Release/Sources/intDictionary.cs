@@ -65,7 +65,7 @@ namespace GUISystem
                 return false;
             }
             int bucket = (int)((uint)key % (uint)m_hash.Length);
-            for (; ; )
+            for (int probes = 0; probes < m_hash.Length; probes++)
             {
                 var kvp = m_hash[bucket];
                 if (kvp.state == 0)	// NOTE: we can't stop at 2 -- its a bad hole (removed)
@@ -80,6 +80,8 @@ namespace GUISystem
                 }
                 bucket = (bucket + 1) % m_hash.Length;
             }
+            value = default(U);
+            return false;
         }
         public bool Remove(int key)
         {
@@ -90,7 +92,7 @@ namespace GUISystem
             if (m_entries == 0)
                 return false;
             bucket = (int)((uint)key % (uint)m_hash.Length);
-            for (; ; )
+            for (int probes = 0; probes < m_hash.Length; probes++)
             {
                 var kvp = m_hash[bucket];
                 if (kvp.state == 0)
@@ -103,6 +105,7 @@ namespace GUISystem
                 }
                 bucket = (bucket + 1) % m_hash.Length;
             }
+            return false;
         }
         public bool ContainsKey(int key)
         {
@@ -158,21 +161,30 @@ namespace GUISystem
             if (((m_entries * 3) / 2 + 1) >= m_hash.Length)
                 Grow();
             int bucket = (int)((uint)key % (uint)m_hash.Length);
-            for (; ; )
+            int freeBucket = -1;    // the first removed entry, reused unless the key is found further on
+            for (int probes = 0; probes < m_hash.Length; probes++)
             {
                 var kvp = m_hash[bucket];
-                if (kvp.state != 1)     // 2 is removed entry
+                if (kvp.state == 0)
                     break;
-                if (kvp.key == key)
+                if (kvp.state == 2)     // 2 is removed entry
+                {
+                    if (freeBucket == -1)
+                        freeBucket = bucket;
+                }
+                else if (kvp.key == key)
                 {
                     if(dupKeyThrow)
                         throw new ArgumentException("Duplicate key");
                     else
                         m_entries--;        //redoing an update
+                    freeBucket = bucket;
                     break;
                 }
                 bucket = (bucket + 1) % m_hash.Length;
             }
+            if (freeBucket != -1)
+                bucket = freeBucket;
             ++m_entries;
             m_hash[bucket].key = key;
             m_hash[bucket].value = value;

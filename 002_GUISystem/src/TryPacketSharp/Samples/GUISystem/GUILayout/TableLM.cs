@@ -111,8 +111,8 @@ namespace GUISystem
 		{
 			int maxRow = -1, maxCol = -1;
 			foreach (CellRecord rec in this.records) {
-				if (rec.col > maxCol) maxCol = rec.col;
-				if (rec.row > maxRow) maxRow = rec.row;
+				if (rec.col + rec.colspan > maxCol) maxCol = rec.col + rec.colspan;
+				if (rec.row + rec.rowspan > maxRow) maxRow = rec.row + rec.rowspan;
 			}
 
 			return new Point (maxCol + 1, maxRow + 1);
