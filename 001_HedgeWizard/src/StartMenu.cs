@@ -15,6 +15,7 @@ namespace HedgeWizard
 		bool pausedWhenStarted=false;
 
 		GUISystem.Control oldFocus;
+		GUISystem.Control menuFocusControl;
 
 		public StartMenu(HedgeWizard main,  bool pausedWhenStarted)
 		{
@@ -153,7 +154,7 @@ namespace HedgeWizard
 			showingMenu = this;
 			oldFocus=GUISystem.GUI.GetFocus(HedgeWizard.transPlayerIndexToFocusStream(HedgeWizard.staticMain.getCurrentPlayer()));
 			{
-				GUISystem.Control menuFocusControl=new GUISystem.Control();
+				menuFocusControl=new GUISystem.Control();
 				menuFocusControl.Parent=GUISystem.GUI.TopLevelControl;
 				menuFocusControl.KeyPress+=menuFocusControl_KeyPress;
 				menuFocusControl.KeyDown += menuFocusControl_KeyDown;
@@ -273,6 +274,7 @@ namespace HedgeWizard
 			this.Parent = null;
 			showingMenu = null;
 			GUISystem.GUI.SetFocus(GUISystem.FocusStream.Menu, oldFocus);
+			menuFocusControl.Parent = null;
 			if (HedgeWizard.staticMain.world!=null && HedgeWizard.staticMain.world.tutorial!=null)
 				HedgeWizard.staticMain.world.tutorial.unpausePhase();
 		}

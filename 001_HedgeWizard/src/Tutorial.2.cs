@@ -112,6 +112,7 @@ namespace HedgeWizard {
             
             HelperPopup bottomText = new HelperPopupBottomText( "Ha ha - flaming loggers" , 11300 );
             bottomText.duration = 3000;
+            popups.Add( bottomText );
 		}
 
         public override List<AchRecord> getAchievements() {

@@ -466,7 +466,7 @@ namespace HedgeWizard
 			double numerator = main.oldWorlds[main.oldWorlds.Count-1].world.elapsedTime;
 			double denominator = main.oldWorlds[i].world.elapsedTime;
 			if (numerator == 0)
-				return i;
+				return (double)i / (main.oldWorlds.Count - 1);
 			return denominator/numerator;
 		}
 

@@ -278,7 +278,7 @@ namespace HedgeWizard {
       if (!showing) return;
       HedgeWizard.staticMain.universalKeyUp(arg1, arg2);
       if (passThroughKeys) {
-        focusStack[0].InvokeKeyUp(arg2);
+        focusStack[focusStack.Count - 1].InvokeKeyUp(arg2);
       }
     }
 
@@ -286,7 +286,7 @@ namespace HedgeWizard {
       if (!showing) return;
       HedgeWizard.staticMain.universalKeyDown(arg1, arg2);
       if (passThroughKeys) {
-        focusStack[0].InvokeKeyDown(arg2);
+        focusStack[focusStack.Count - 1].InvokeKeyDown(arg2);
       }
     }
     private void focusControl_KeyPress(Control arg1, KeyPressEvent arg2) {
@@ -298,12 +298,12 @@ namespace HedgeWizard {
           // the action occured from the keypress
         } else {
           if (passThroughKeys) {
-            focusStack[0].InvokeKeyPress(arg2);
+            focusStack[focusStack.Count - 1].InvokeKeyPress(arg2);
           }
         }
       } else {
         if (passThroughKeys) {
-          focusStack[0].InvokeKeyPress(arg2);
+          focusStack[focusStack.Count - 1].InvokeKeyPress(arg2);
         }
       }
     }

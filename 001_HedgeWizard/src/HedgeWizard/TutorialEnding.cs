@@ -485,7 +485,6 @@ namespace HedgeWizard
                 FlyToAnimation.TimeMeasure.Time, new Point(hedgeMaster.Location.X - 50, hedgeMaster.Location.Y), false);
             masterPopRight.remainingStartDelay = 750;
             masterPopRight.runDuringGamePause = true;
-            masterPopRight.removeEvent = masterPopOutRight;
             HedgeWizard.staticMain.getAniman().addAnimation(masterPopRight);
             StandardColorFadeAnimation masterFadeOut = new StandardColorFadeAnimation(hedgeMaster, 500,
                 StandardColorFadeAnimation.fadeType.Out);

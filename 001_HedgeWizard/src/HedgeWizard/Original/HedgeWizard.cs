@@ -412,7 +412,7 @@ namespace HedgeWizard
         public static String convertToChar(int i)
         {
             String result = "";
-            if (i > 26)
+            if (i >= 26)
             {
                 result += Convert.ToChar(((int)'A') + i / 26 - 1);
             }
@@ -682,7 +682,7 @@ namespace HedgeWizard
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return x.GetHashCode() ^ (y.GetHashCode() * 397);
         }
 
         public double length()

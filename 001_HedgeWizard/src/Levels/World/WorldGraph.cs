@@ -357,6 +357,7 @@ namespace HedgeWizard {
             foreach (Animation anim in rainAnimations) {
                 anim.Finish(false);
             }
+            rainAnimations.Clear();
             altarRadiusSprite.Parent = null;
             altarRadiusSprite = null;
         }

@@ -27,6 +27,7 @@ namespace HedgeWizard
                 if (cue != null)
                 {
                     this.bank = bank;
+                    cue.Dispose();
                 }
             }
         }
@@ -120,10 +121,10 @@ namespace HedgeWizard
             {
                 this.instances[i].cue.Stop(AudioStopOptions.Immediate);
                 this.instances.RemoveAt(i);
-                if (removeFades)
-                {
-                    HedgeWizard.staticMain.sounds.removeAllFadeRecords(this.name);
-                }
+            }
+            if (removeFades)
+            {
+                HedgeWizard.staticMain.sounds.removeAllFadeRecords(this.name);
             }
         }
 
