@@ -33,7 +33,7 @@ namespace HedgeWizard
         private static int crossFadeTime = 400;
         public static string sndCat_Music = "Music";
         public static string sndCat_Effects = "SoundEffects";
-        private static string[] categoryNames = new string[] { sndCat_Music, "paused", "unpaused", "Tutorials", "SoundEffects", "IntroMusic" };
+        private static string[] categoryNames = new string[] { sndCat_Music, "paused", "unpaused", "Tutorials", sndCat_Effects, "IntroMusic" };
         private List<categoryFadeRecord> fades = new List<categoryFadeRecord>();
         public HedgeWizard main;
         public float overallVolume = 1f;
@@ -66,9 +66,9 @@ namespace HedgeWizard
                     list.Add(record);
                 }
             }
-            foreach (categoryFadeRecord record2 in list)
+            foreach (categoryFadeRecord record in list)
             {
-                this.fades.Remove(record2);
+                this.fades.Remove(record);
             }
             return (list.Count > 0);
         }
@@ -151,11 +151,11 @@ namespace HedgeWizard
         private void initCategoryVolumes()
         {
             this.categoryVolumes = new Dictionary<string, float>();
-            this.categoryVolumes["Music"] = vol_MusicStandard;
+            this.categoryVolumes[sndCat_Music] = vol_MusicStandard;
             this.categoryVolumes["Tutorials"] = vol_Tutorial;
             this.categoryVolumes["paused"] = vol_MusicStandard;
             this.categoryVolumes["unpaused"] = vol_MusicStandard;
-            this.categoryVolumes["SoundEffects"] = vol_EffectsStandard;
+            this.categoryVolumes[sndCat_Effects] = vol_EffectsStandard;
             this.categoryVolumes["IntroMusic"] = vol_MusicIntro;
         }
 
@@ -171,7 +171,7 @@ namespace HedgeWizard
 
         public void setMusicVolume(float value)
         {
-            this.setCategoryVolume("Music", value);
+            this.setCategoryVolume(sndCat_Music, value);
             this.setCategoryVolume("paused", value);
             this.setCategoryVolume("unpaused", value);
         }
@@ -185,28 +185,28 @@ namespace HedgeWizard
             }
             for (int i = 0; i < this.fades.Count; i++)
             {
-                categoryFadeRecord record2 = this.fades[i];
-                float amount = ((float)(gameTime.ElapsedGameTime.TotalMilliseconds / ((double)record2.fadeTime))) * record2.sign;
-                record2.currPercent += amount;
-                if (record2.sign < 0)
+                categoryFadeRecord fadeRecord = this.fades[i];
+                float amount = ((float)(gameTime.ElapsedGameTime.TotalMilliseconds / fadeRecord.fadeTime)) * fadeRecord.sign;
+                fadeRecord.currPercent += amount;
+                if (fadeRecord.sign < 0)
                 {
-                    if (record2.currPercent <= 0f)
+                    if (fadeRecord.currPercent <= 0f)
                     {
-                        if (record2.pauseWhenDone)
+                        if (fadeRecord.pauseWhenDone)
                         {
-                            foreach (string str2 in record2.soundNames)
+                            foreach (string soundName in fadeRecord.soundNames)
                             {
-                                if (this.ensureSound(str2).instances.Count > 0)
+                                if (this.ensureSound(soundName).instances.Count > 0)
                                 {
-                                    this.ensureSound(str2).instances[0].cue.Pause();
+                                    this.ensureSound(soundName).instances[0].cue.Pause();
                                 }
                             }
                         }
                         else
                         {
-                            foreach (string str3 in record2.soundNames)
+                            foreach (string soundName in fadeRecord.soundNames)
                             {
-                                this.ensureSound(str3).stopAll();
+                                this.ensureSound(soundName).stopAll();
                             }
                         }
                         this.fades.RemoveAt(i);
@@ -215,37 +215,37 @@ namespace HedgeWizard
                 }
                 else
                 {
-                    if (record2.currPercent >= 1f)
+                    if (fadeRecord.currPercent >= 1f)
                     {
                         this.fades.RemoveAt(i);
                         i--;
                     }
-                    foreach (string str4 in record2.soundNames)
+                    foreach (string soundName in fadeRecord.soundNames)
                     {
-                        if (this.ensureSound(str4).instances.Count > 0)
+                        if (this.ensureSound(soundName).instances.Count > 0)
                         {
-                            if (this.ensureSound(str4).isPaused())
+                            if (this.ensureSound(soundName).isPaused())
                             {
-                                this.ensureSound(str4).unpauseAll();
+                                this.ensureSound(soundName).unpauseAll();
                             }
                         }
                         else
                         {
-                            this.ensureSound(str4).playNew(record2.loopOnStart);
+                            this.ensureSound(soundName).playNew(fadeRecord.loopOnStart);
                         }
                     }
                 }
             }
-            foreach (string str5 in categoryNames)
+            foreach (string categoryName in categoryNames)
             {
-                AudioCategory category = this.getCategory(str5);
-                categoryFadeRecord fade = getFade(str5);
-                float num3 = 1f;
+                AudioCategory category = this.getCategory(categoryName);
+                categoryFadeRecord fade = getFade(categoryName);
+                float fadePercent = 1f;
                 if (fade != null)
                 {
-                    num3 = fade.currPercent;
+                    fadePercent = fade.currPercent;
                 }
-                category.SetVolume(((vol_modifier * this.overallVolume) * this.getCategoryVolume(str5)) * num3);
+                category.SetVolume(((vol_modifier * this.overallVolume) * this.getCategoryVolume(categoryName)) * fadePercent);
             }
         }
 
@@ -314,11 +314,11 @@ namespace HedgeWizard
             public override string ToString()
             {
                 string str = "(";
-                foreach (string str2 in this.soundNames)
+                foreach (string soundName in this.soundNames)
                 {
-                    str = str + str2 + ", ";
+                    str = str + soundName + ", ";
                 }
-                return (str + "): sign=" + this.sign + ", currPercent=" + util.fDbl((double) this.currPercent));
+                return (str + "): sign=" + this.sign + ", currPercent=" + util.fDbl(this.currPercent));
             }
         }
     }

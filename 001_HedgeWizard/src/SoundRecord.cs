@@ -39,22 +39,18 @@ namespace HedgeWizard
 
         private SoundRecordInstance getSRI(bool loop, SoundRecord chainTo, bool loopChainedSound)
         {
-            SoundRecordInstance instance = null;
-            Cue instance2 = null;
+            Cue cue = null;
             try
             {
-                instance2 = this.bank.GetCue(this.name);
+                cue = this.bank.GetCue(this.name);
             }
             catch (Exception ex)
             {
                 SoundManager.playNewExceptions.Add(ex.Message);
                 return null;
             }
-            if (instance == null)
-            {
-                instance = new SoundRecordInstance(this, instance2, chainTo, loop);
-                this.instances.Add(instance);
-            }
+            SoundRecordInstance instance = new SoundRecordInstance(this, cue, chainTo, loop);
+            this.instances.Add(instance);
             instance.chainTo = chainTo;
             instance.loop = loop;
             instance.loopChainedSound = loopChainedSound;
@@ -102,12 +98,12 @@ namespace HedgeWizard
 
         public bool isPaused()
         {
-            bool flag = true;
+            bool allPaused = true;
             foreach (SoundRecordInstance instance in this.instances)
             {
-                flag = flag && instance.cue.IsPaused;
+                allPaused = allPaused && instance.cue.IsPaused;
             }
-            return flag;
+            return allPaused;
         }
 
         public void stopAll()
@@ -170,9 +166,9 @@ namespace HedgeWizard
             private double delay;
             private bool delayedStart;
 
-            public SoundRecordInstance(SoundRecord parent, Cue instance, SoundRecord chainTo, bool loop)
+            public SoundRecordInstance(SoundRecord parent, Cue cue, SoundRecord chainTo, bool loop)
             {
-                this.cue = instance;
+                this.cue = cue;
                 this.chainTo = chainTo;
                 this.loop = loop;
                 this.parent = parent;
