@@ -11,8 +11,8 @@ namespace HedgeWizard
         public static int t_FadeOutQuick = 500;
         public static int t_FadeInSlow = 500;
         public static int t_FadeOutSlow = 750;
-        public static int t_FadeInEmphasis = 0x3e8;
-        public static int t_FadeOutEmphasis = 0x5dc;
+        public static int t_FadeInEmphasis = 1000;
+        public static int t_FadeOutEmphasis = 1500;
         public Control control;
         public AnimationManager animan;
         public bool runDuringGamePause;

@@ -11,7 +11,7 @@ namespace HedgeWizard
         public List<Animation> animations = new List<Animation>();
         private List<Animation> animationsToAdd = new List<Animation>();
         private List<Animation> animationsToRemove = new List<Animation>();
-        public int[] db_animCount = new int[100];
+        public int[] db_animCount = new int[db_memory];
         private int db_currAnimLoc;
 
         public bool isRunning(Animation animation)
@@ -42,11 +42,11 @@ namespace HedgeWizard
                     this.removeAnimation(animation);
                 }
             }
-            foreach (Animation animation2 in this.animationsToAdd)
+            foreach (Animation animation in this.animationsToAdd)
             {
-                if (animation2.control == control)
+                if (animation.control == control)
                 {
-                    this.removeAnimation(animation2);
+                    this.removeAnimation(animation);
                 }
             }
         }
@@ -72,15 +72,15 @@ namespace HedgeWizard
 
         public int getAnimationCount(Control control)
         {
-            int num = 0;
+            int count = 0;
             foreach (Animation animation in this.animations)
             {
                 if (animation.control == control)
                 {
-                    num++;
+                    count++;
                 }
             }
-            return num;
+            return count;
         }
 
         public Animation getFirstAnimation(Control control)
@@ -116,12 +116,12 @@ namespace HedgeWizard
                 this.animationsToAdd.Clear();
                 for (int i = 0; i < this.animationsToRemove.Count; i++)
                 {
-                    Animation animation2 = this.animationsToRemove[i];
-                    this.animations.Remove(animation2);
-                    animation2.Destroy();
-                    if (!destroying && (animation2.removeEvent != null))
+                    Animation animation = this.animationsToRemove[i];
+                    this.animations.Remove(animation);
+                    animation.Destroy();
+                    if (!destroying && (animation.removeEvent != null))
                     {
-                        animation2.removeEvent();
+                        animation.removeEvent();
                     }
                 }
                 this.animationsToRemove.Clear();
@@ -147,7 +147,7 @@ namespace HedgeWizard
             }
             this.db_animCount[this.db_currAnimLoc] = this.animations.Count;
             this.db_currAnimLoc++;
-            if (this.db_currAnimLoc >= 100)
+            if (this.db_currAnimLoc >= db_memory)
             {
                 this.db_currAnimLoc = 0;
             }

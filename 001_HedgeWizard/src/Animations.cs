@@ -790,8 +790,8 @@ namespace HedgeWizard
                 (Single)(Math.Sin((totalElapsedTime / period + startPointInPeriod) * Math.PI) * amplitude.X),
                 (Single)(Math.Sin((totalElapsedTime / period + startPointInPeriod) * Math.PI) * amplitude.Y));
 
-            pos_f.X += (Single)(offset.X - lastSinOffset.X);
-            pos_f.Y += (Single)(offset.Y - lastSinOffset.Y);
+            pos_f.X += offset.X - lastSinOffset.X;
+            pos_f.Y += offset.Y - lastSinOffset.Y;
 
             setControlPosition(new Point(util.round(pos_f.X),
                 util.round(pos_f.Y)));

@@ -89,7 +89,7 @@ namespace HedgeWizard
 
         private void setStandardColor(float percent)
         {
-            this.fadeRCC.ShadingColor = util.SetColorAlpha(Color.White, (float)percent);
+            this.fadeRCC.ShadingColor = util.SetColorAlpha(Color.White, percent);
             this.fadeRCC.Invalidate();
         }
 
