@@ -187,9 +187,9 @@ namespace HedgeWizard
         List<Peasant> copyOverListPeasants (List<Peasant> values)
         {
             s_tempCopyOverListPeasants.Clear();
-            foreach (Peasant wsq in values)
+            foreach (Peasant peasant in values)
             {
-                s_tempCopyOverListPeasants.Add(wsq);
+                s_tempCopyOverListPeasants.Add(peasant);
             }
             return s_tempCopyOverListPeasants;
         }
@@ -217,11 +217,11 @@ namespace HedgeWizard
             }
         }
 
-        public bool pauseDialogKeyHandler (KeyPressEvent arg2)
+        public bool pauseDialogKeyHandler (KeyPressEvent key)
         {
-            if (!main.isAllowedInput(arg2.FocusStream, arg2.Key)) { return false; }
+            if (!main.isAllowedInput(key.FocusStream, key.Key)) { return false; }
 
-            if (Input.isKey(arg2.Key, GuiKeys.Start) && !finished())
+            if (Input.isKey(key.Key, GuiKeys.Start) && !finished())
             {
                 if (main.graph != null && main.inCreationPhase() == false)
                 {
@@ -748,25 +748,23 @@ namespace HedgeWizard
                         if (moveSquare != null && !moveSquare.hasEffect(WSquare.EffectType.Zombie))
                         {
                             zombieSquare.removeEffect(WSquare.EffectType.Zombie);
-                            main.world.setPeasant(moveSquare.x, moveSquare.y, target);
+                            main.world.setZombie(moveSquare.x, moveSquare.y, target);
                         }
                     }
                 }
 
-                List<Peasant> toDelete = copyOverListPeasants(main.world.peasants);
-                foreach (Peasant peasant in toDelete)
+                foreach (Peasant peasant in copyOverListPeasants(main.world.peasants))
                 {
-                    WSquare square = peasant.getSquare();
                     //Walk peasants
                     Vector2 walkDiff = new Vector2(0, 0);
                     bool normalWalk = false;
-                    if (peasant.targetLoc.Length() != 0)
+                    if (peasant.walkDirection.Length() != 0)
                     {
-                        Vector2 normal = new Vector2(peasant.targetLoc.X, peasant.targetLoc.Y);
+                        Vector2 normal = new Vector2(peasant.walkDirection.X, peasant.walkDirection.Y);
                         normal.Normalize();
                         walkDiff = normal * (float)(peasantWalkRate * elapsedTime);
-                        peasant.targetLoc.X = 0;
-                        peasant.targetLoc.Y = 0;
+                        peasant.walkDirection.X = 0;
+                        peasant.walkDirection.Y = 0;
                     }
                     else if (peasant.route.Count > 0)
                     {

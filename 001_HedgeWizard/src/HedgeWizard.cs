@@ -579,7 +579,7 @@ namespace HedgeWizard
                 + heldDirection(GuiKeys.S, GuiKeys.F, GuiKeys.E, GuiKeys.D);
             if (walk != Vector2.Zero && hud.mode != null && !loop.paused)
             {
-                hud.mode.targetLoc = walk;
+                hud.mode.walkDirection = walk;
             }
             Vector2 wand = heldDirection(GuiKeys.XboxRightStickLeft, GuiKeys.XboxRightStickRight, GuiKeys.XboxRightStickUp, GuiKeys.XboxRightStickDown);
             if (wand != Vector2.Zero && !loop.finished())

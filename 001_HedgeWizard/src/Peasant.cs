@@ -18,7 +18,7 @@ namespace HedgeWizard
 
         private HedgeWizard main;
         public Vector2 loc;
-        public Vector2 targetLoc;
+        public Vector2 walkDirection;
         public WSquare.EffectType carrying;
         public bool girl;
 
@@ -42,7 +42,7 @@ namespace HedgeWizard
         {
             this.loc = new Vector2(loc.X, loc.Y);
             this.main = main;
-            targetLoc = new Vector2();
+            walkDirection = new Vector2();
             if (util.flipDice(.5))
             {
                 girl = true;

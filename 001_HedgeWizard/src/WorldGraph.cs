@@ -456,12 +456,12 @@ namespace HedgeWizard {
 
                 altarRadiusSprite.SetProperty(ar_AssociatedSquare, selectedSquare);
                 altarRadiusSprite.BringToFront();
-                foreach (var sharedDatum in main.loop.squareRecords[WSquare.EffectType.Rain]) {
-                    WSquare.SquareEffect rain = sharedDatum.getEffect(WSquare.EffectType.Rain);
-                    double xDelt = util.abs(sharedDatum.x + rain.rainMoveDelta.X - selectedSquare.square.x);
-                    double yDelt = util.abs(sharedDatum.y + rain.rainMoveDelta.Y - selectedSquare.square.y);
-                    int xSign = util.sign(sharedDatum.x + rain.rainMoveDelta.X - selectedSquare.square.x);
-                    int ySign = util.sign(sharedDatum.y + rain.rainMoveDelta.Y - selectedSquare.square.y);
+                foreach (var rainSquare in main.loop.squareRecords[WSquare.EffectType.Rain]) {
+                    WSquare.SquareEffect rain = rainSquare.getEffect(WSquare.EffectType.Rain);
+                    double xDelt = util.abs(rainSquare.x + rain.rainMoveDelta.X - selectedSquare.square.x);
+                    double yDelt = util.abs(rainSquare.y + rain.rainMoveDelta.Y - selectedSquare.square.y);
+                    int xSign = util.sign(rainSquare.x + rain.rainMoveDelta.X - selectedSquare.square.x);
+                    int ySign = util.sign(rainSquare.y + rain.rainMoveDelta.Y - selectedSquare.square.y);
                     if (xDelt <= windPower && yDelt <= windPower) {
                         if (xDelt != 0 || yDelt != 0) {
                             float radius = GameLoop.windRadius + 1;
@@ -476,8 +476,8 @@ namespace HedgeWizard {
                             xDelt *= xSign;
                             yDelt *= ySign;
 
-                            Point graphLoc = worldToGraph(sharedDatum.x, sharedDatum.y);
-                            Point graphLoc2 = worldToGraph(sharedDatum.x + xDelt, sharedDatum.y + yDelt);
+                            Point graphLoc = worldToGraph(rainSquare.x, rainSquare.y);
+                            Point graphLoc2 = worldToGraph(rainSquare.x + xDelt, rainSquare.y + yDelt);
                             graphLoc.Y -= 5;
                             graphLoc2.Y -= 5;
                             var line = new ImageControl("rainMove");
@@ -489,7 +489,7 @@ namespace HedgeWizard {
                             anim.runDuringGamePause = true;
                             animan.addAnimation(anim);
                             rainAnimations.Add(anim);
-                            rainLineSquares.Add(sharedDatum);
+                            rainLineSquares.Add(rainSquare);
                         }
                     }
                 }
@@ -572,7 +572,7 @@ namespace HedgeWizard {
         }
 
         private void updateEffects(SquareRecord sr, bool initialLoad) {
-            for (int count = 0; count < 11; count++) {
+            for (int count = 0; count < (int)WSquare.EffectType.LastEffect; count++) {
                 var effect = (WSquare.EffectType) count;
                 switch (effect) {
                     case WSquare.EffectType.Soggy: {
@@ -853,7 +853,7 @@ namespace HedgeWizard {
                     break;
             }
             if (baseImageName != null) {
-                var oldVersion = (ImageControl) null;
+                ImageControl oldVersion = null;
                 if (oldGraph != null) {
                     SquareRecord oldSquare = oldGraph.getSquare(sr.square.x, sr.square.y);
                     if (oldSquare != null) {
@@ -866,7 +866,7 @@ namespace HedgeWizard {
                 }
                 int rand = util.rand.Next(numVariations) + 1;
                 var prop = createAlignedSprite(sr, spriteAlignment.Bottom, util.getSubrenderable(baseImageName, rand),
-                    new Point(fudge, fudge), new Point(0, 0), upperDoodadParent, oldVersion == null ? true : false, 0);
+                    new Point(fudge, fudge), new Point(0, 0), upperDoodadParent, oldVersion == null, 0);
 
                 if (fade) {
                     var fadeAnim = new StandardColorFadeAnimation(prop, 300, StandardColorFadeAnimation.fadeType.In);
@@ -1302,7 +1302,7 @@ namespace HedgeWizard {
                 updatePeasantImage(p);
 
                 //remove extra waypoints
-                for (int count = p.route.Count; count < r.waypoints.Count; count--, count++) {
+                for (int count = p.route.Count; count < r.waypoints.Count; ) {
                     r.waypoints[count].Parent = null;
                     r.waypoints.RemoveAt(count);
                 }
@@ -1844,22 +1844,22 @@ namespace HedgeWizard {
                 temp.Location = new Point(0, 11);
 
                 temp = addWaterSubtile(1, 0, this);
-                temp.Location = new Point(30 - temp.Width, 11);
+                temp.Location = new Point(squareSize - temp.Width, 11);
 
                 temp = addWaterSubtile(0, 1, this);
-                temp.Location = new Point(11, 30 - temp.Height);
+                temp.Location = new Point(11, squareSize - temp.Height);
 
                 temp = addWaterSubtile(-1, -1, this);
                 temp.Location = new Point(0, 0);
 
                 temp = addWaterSubtile(1, -1, this);
-                temp.Location = new Point(30 - temp.Width, 0);
+                temp.Location = new Point(squareSize - temp.Width, 0);
 
                 temp = addWaterSubtile(-1, 1, this);
-                temp.Location = new Point(0, 30 - temp.Height);
+                temp.Location = new Point(0, squareSize - temp.Height);
 
                 temp = addWaterSubtile(1, 1, this);
-                temp.Location = new Point(30 - temp.Width, 30 - temp.Height);
+                temp.Location = new Point(squareSize - temp.Width, squareSize - temp.Height);
 
                 if (!isOcean && grassChildren == null) {
                     grassChildren = new List<Control>();
@@ -1891,7 +1891,7 @@ namespace HedgeWizard {
             get {
                 if (_selectedSquare == null || _selectedSquare.square.x != util.trunc(cursorLoc.X) ||
                     _selectedSquare.square.y != util.trunc(cursorLoc.Y)) {
-                    _selectedSquare = getSquare((int) util.trunc(cursorLoc.X), (int) util.trunc(cursorLoc.Y));
+                    _selectedSquare = getSquare(util.trunc(cursorLoc.X), util.trunc(cursorLoc.Y));
                 }
                 return _selectedSquare;
             }

@@ -463,11 +463,11 @@ namespace HedgeWizard
 
 		private double computeTimeLocMult(int i)
 		{
-			double numerator = main.oldWorlds[main.oldWorlds.Count-1].world.elapsedTime;
-			double denominator = main.oldWorlds[i].world.elapsedTime;
-			if (numerator == 0)
+			double latestTime = main.oldWorlds[main.oldWorlds.Count-1].world.elapsedTime;
+			double snapshotTime = main.oldWorlds[i].world.elapsedTime;
+			if (latestTime == 0)
 				return (double)i / (main.oldWorlds.Count - 1);
-			return denominator/numerator;
+			return snapshotTime/latestTime;
 		}
 
 		public void updateHud(bool full, GameTime gameTime, bool levelStart, Wizard oldWizard)
@@ -527,7 +527,7 @@ namespace HedgeWizard
 			GlyphInfo spellBackInfo = new GlyphInfo();
 			RenderSystem.GetGlyphInfo("spellSelectorBack", out spellBackInfo);
 
-			for (int i = 0; i < 11; i++) 
+			for (int i = 0; i < (int)WSquare.EffectType.LastEffect; i++)
 			{
 				WSquare.EffectType type = (WSquare.EffectType)i;
 				if (!Wizard.isValidSpell(type)) continue;
@@ -549,15 +549,15 @@ namespace HedgeWizard
 					main.graph.animan.addAnimation(fadeOut);
 
 					getControlPositions(type, curRecord, 
-						ref numberLoc, ref iconLoc, spellBackInfo, true);
+						ref iconLoc, ref numberLoc, spellBackInfo, true);
 
 					FlyToAnimation iconFly = new FlyToAnimation(curRecord.icon, 400,
-						FlyToAnimation.TimeMeasure.Time, numberLoc, false);
+						FlyToAnimation.TimeMeasure.Time, iconLoc, false);
 					iconFly.runDuringGamePause = true;
 					main.graph.animan.addAnimation(iconFly);
 
 					FlyToAnimation numberFly = new FlyToAnimation(curRecord.numberText, 400,
-						FlyToAnimation.TimeMeasure.Time, iconLoc, false);
+						FlyToAnimation.TimeMeasure.Time, numberLoc, false);
 					numberFly.runDuringGamePause = true;
 					main.graph.animan.addAnimation(numberFly);
 				}
@@ -584,11 +584,11 @@ namespace HedgeWizard
 						main.graph.animan.removeAnimations(curRecord.button);
 						curRecord.button.Parent = curRecord.icon.Parent;
 						curRecord.button.StandardColor = Color.White;
-						StandardColorFadeAnimation fadeOut = 
+						StandardColorFadeAnimation fadeIn = 
 							new StandardColorFadeAnimation(curRecord.button, 250, 
 							StandardColorFadeAnimation.fadeType.In);
-						fadeOut.runDuringGamePause = true;
-						main.graph.animan.addAnimation(fadeOut);
+						fadeIn.runDuringGamePause = true;
+						main.graph.animan.addAnimation(fadeIn);
 						curRecord.icon.Image = 
 							util.FindReplacementImage(curRecord.icon.Image, ImageNameComponent.Disabled, ImageNameComponent.EndOfString);
 					}

@@ -275,33 +275,33 @@ namespace HedgeWizard
                         validFrontiers = 0;
                         if (amount > 0)
                         {
-                            int amountAdded;
+                            int waterLevel;
                             foreach (RiverRecord loc in allFrontiers)
                             {
-                                amountAdded = WaterCenter.getWaterInSquare(loc.square, RiverFlood.levelFlood);
-                                if (amountAdded + amount < RiverFlood.levelFull)
+                                waterLevel = WaterCenter.getWaterInSquare(loc.square, RiverFlood.levelFlood);
+                                if (waterLevel + amount < RiverFlood.levelFull)
                                 {
-                                    amountAdded += amount;
+                                    waterLevel += amount;
                                     toDistribute -= amount;
                                     validFrontiers += 1;
                                 }
                                 else
                                 {
-                                    toDistribute -= RiverFlood.levelFull - amountAdded;
-                                    amountAdded = RiverFlood.levelFull;
+                                    toDistribute -= RiverFlood.levelFull - waterLevel;
+                                    waterLevel = RiverFlood.levelFull;
                                     loc.populateNextSquares();
                                 }
                                 if (main.world.canSetWater(loc.square.x, loc.square.y))
                                 {
-                                    if (amountAdded < RiverFlood.levelFlood)
+                                    if (waterLevel < RiverFlood.levelFlood)
                                     {
                                         if (!loc.square.hasEffect(WSquare.EffectType.Soggy))
                                         {
                                             main.world.setSoggy(loc.square.x, loc.square.y);
                                         }
-                                        if (loc.square.getEffect(WSquare.EffectType.Soggy).time != amountAdded)
+                                        if (loc.square.getEffect(WSquare.EffectType.Soggy).time != waterLevel)
                                         {
-                                            loc.square.getEffect(WSquare.EffectType.Soggy).time = amountAdded;
+                                            loc.square.getEffect(WSquare.EffectType.Soggy).time = waterLevel;
                                             loc.square.dirty = true;
                                         }
                                     }
@@ -311,7 +311,7 @@ namespace HedgeWizard
                                         {
                                             main.world.setWater(loc.square.x, loc.square.y);
                                         }
-                                        loc.square.getEffect(WSquare.EffectType.Water).time = amountAdded - RiverFlood.levelFlood;
+                                        loc.square.getEffect(WSquare.EffectType.Water).time = waterLevel - RiverFlood.levelFlood;
                                     }
                                 }
                             }
@@ -330,9 +330,9 @@ namespace HedgeWizard
                 for (int i = 0; i < allFrontiers.Count; i += 1)
                 {
                     RiverRecord loc = allFrontiers[i];
-                    int amountAdded = WaterCenter.getWaterInSquare(loc.square, RiverFlood.levelFlood);
-                    amountAdded -= util.trunc(5 * msPassed);
-                    if (amountAdded < 0)
+                    int waterLevel = WaterCenter.getWaterInSquare(loc.square, RiverFlood.levelFlood);
+                    waterLevel -= util.trunc(5 * msPassed);
+                    if (waterLevel < 0)
                     {
                         loc.square.removeEffect(WSquare.EffectType.Water);
                         loc.square.removeEffect(WSquare.EffectType.Soggy);
@@ -343,7 +343,7 @@ namespace HedgeWizard
                             break;
                         }
                     }
-                    else if (amountAdded < RiverFlood.levelFlood)
+                    else if (waterLevel < RiverFlood.levelFlood)
                     {
                         if (loc.square.hasEffect(WSquare.EffectType.Water))
                         {
@@ -353,12 +353,12 @@ namespace HedgeWizard
                         {
                             loc.square.addEffect(WSquare.EffectType.Soggy);
                         }
-                        loc.square.getEffect(WSquare.EffectType.Soggy).time = amountAdded;
+                        loc.square.getEffect(WSquare.EffectType.Soggy).time = waterLevel;
                         loc.square.dirty = true;
                     }
                     else
                     {
-                        loc.square.getEffect(WSquare.EffectType.Water).time = amountAdded - RiverFlood.levelFlood;
+                        loc.square.getEffect(WSquare.EffectType.Water).time = waterLevel - RiverFlood.levelFlood;
                     }
                 }
             }
@@ -1079,7 +1079,7 @@ namespace HedgeWizard
             return true;
         }
 
-        public bool setPeasant(int x, int y, WSquare target)
+        public bool setZombie(int x, int y, WSquare target)
         {
             if (!canSetGenericEffect(x, y))
             {

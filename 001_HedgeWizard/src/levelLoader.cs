@@ -104,7 +104,6 @@ namespace HedgeWizard
                 
                 fileStream = new System.IO.StreamReader(getLevelDataFN(level));
                 // first pass, determine the size of the level
-                int width = 0;
                 int height = 0;
                 int maxWidth = 0;
                 while ((line = fileStream.ReadLine()) != null)
@@ -119,7 +118,7 @@ namespace HedgeWizard
                 // second pass, make squares
                 int y = 0;
                 fileStream = new System.IO.StreamReader(getLevelDataFN(level));
-                for (int finalHeight = 0; finalHeight < height; finalHeight++)
+                for (int row = 0; row < height; row++)
                 {
                     line = fileStream.ReadLine();                    
                     string [] items = line.Split(',');

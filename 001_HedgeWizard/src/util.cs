@@ -161,7 +161,7 @@ namespace HedgeWizard
 
         public static double abs(double val)
         {
-            return Convert.ToDouble(Math.Abs(val));
+            return Math.Abs(val);
         }
 
         public static Random rand = new Random();
@@ -672,10 +672,6 @@ namespace HedgeWizard
             if (obj == null)
             {
                 return false;
-            }
-            if (obj.GetType() == this.GetType())
-            {
-                return ((Vector2d)obj).x == x && ((Vector2d)obj).y == y;
             }
             return ((Vector2d)obj).x == x && ((Vector2d)obj).y == y;
         }

@@ -265,13 +265,13 @@ namespace HedgeWizard
                                         
                                         if (square.riverBed)
                                         {                                            
-                                            RiverFlood rice = world.ensureRiverFlood(square);
+                                            RiverFlood flood = world.ensureRiverFlood(square);
                                             
-                                            rice.addSource(this);
+                                            flood.addSource(this);
                                             if (square.getEffect(WSquare.EffectType.Water).time + levelFlood > levelFull)
                                             {
                                                 int diff = util.trunc(square.getEffect(WSquare.EffectType.Water).time) + levelFlood - levelFull;
-                                                rice.toDistribute += diff;
+                                                flood.toDistribute += diff;
                                                 square.getEffect(WSquare.EffectType.Water).time -= diff;                                            
                                             }
                                         }
@@ -293,26 +293,26 @@ namespace HedgeWizard
                     // do this until we have new squares, or the radius takes in the whole map
                     while (radius <= 100)
                     {
-                        List<WSquare> newWC = new List<WSquare>();
+                        List<WSquare> newTier = new List<WSquare>();
                         radius += radiusInc;
-                        int trunc = util.round(radius + 1);
+                        int reach = util.round(radius + 1);
                         WSquare center = getCenter();
                         Vector2 centerPos = new Vector2(center.x + 0.5f, center.y + 0.5f);
-                        for (int x = center.x - trunc; x < center.x + trunc; ++x)
+                        for (int x = center.x - reach; x < center.x + reach; ++x)
                         {
-                            for (int y = center.y - trunc; y < center.y + trunc; ++y)
+                            for (int y = center.y - reach; y < center.y + reach; ++y)
                             {
                                 Vector2 squarePos = new Vector2(x + 0.5f, y + 0.5f);
                                 WSquare square = world.getSquare(x, y);
                                 if (square != null && util.getDistance(centerPos, squarePos) < radius && !squareInWaterCenter(square))
                                 {
-                                    newWC.Add(square);
+                                    newTier.Add(square);
                                 }
                             }
                         }
-                        if (newWC.Count > 0)
+                        if (newTier.Count > 0)
                         {
-                            addTier(newWC);
+                            addTier(newTier);
                             // only spread one in each direction at the moment
                             if (squares.Count > 1)
                             {

@@ -17,7 +17,7 @@ namespace HedgeWizard
 
 		public Wizard()
 		{
-			for (int i = 0; i < 11; i++)
+			for (int i = 0; i < (int)WSquare.EffectType.LastEffect; i++)
 				reagents.Add(0);
 			foreach (var keyval in HedgeWizard.staticMain.startingReagents)
 				changeReagents(keyval.Key,HedgeWizard.staticMain.startingReagents[keyval.Key]);
