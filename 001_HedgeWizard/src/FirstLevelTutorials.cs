@@ -367,14 +367,14 @@ namespace HedgeWizard
 					main.graph.animan.addAnimation(anim);
 				}
 				if(gold != null && timeInPhase(time) > 32000) {
-					int time2 = 1500;
-					StandardColorFadeAnimation anim = new StandardColorFadeAnimation(wizard, time2, StandardColorFadeAnimation.fadeType.Out);
+					int fadeOutTime = 1500;
+					StandardColorFadeAnimation anim = new StandardColorFadeAnimation(wizard, fadeOutTime, StandardColorFadeAnimation.fadeType.Out);
 					anim.runDuringGamePause = true;
 					main.graph.animan.addAnimation(anim);
-					anim = new StandardColorFadeAnimation(hearts, time2, StandardColorFadeAnimation.fadeType.Out);
+					anim = new StandardColorFadeAnimation(hearts, fadeOutTime, StandardColorFadeAnimation.fadeType.Out);
 					anim.runDuringGamePause = true;
 					main.graph.animan.addAnimation(anim);
-					anim = new StandardColorFadeAnimation(gold, time2, StandardColorFadeAnimation.fadeType.Out);
+					anim = new StandardColorFadeAnimation(gold, fadeOutTime, StandardColorFadeAnimation.fadeType.Out);
 					anim.runDuringGamePause = true;
 					main.graph.animan.addAnimation(anim);
 					gold = null;
@@ -554,8 +554,8 @@ namespace HedgeWizard
 			}
 			//istep through to the next one when the peasant has moved
 			if(currPhase == 1) {
-				WSquare ul = main.world.peasants[0].getSquare();
-				if(util.abs(peasantStartSquare.x - ul.x) > 1 || util.abs(peasantStartSquare.y - ul.y) > 1) {
+				WSquare peasantSquare = main.world.peasants[0].getSquare();
+				if(util.abs(peasantStartSquare.x - peasantSquare.x) > 1 || util.abs(peasantStartSquare.y - peasantSquare.y) > 1) {
 					readyForNextSound = true;
 				}
 			} else if(currPhase == 4) {
@@ -619,28 +619,28 @@ namespace HedgeWizard
 			numSounds = 4;
 			narration = getFirstSound();
 
-			HelperPopup callout5 = new HelperPopupCallout("Earth Spell", WSquare.EffectType.Earth, world, 9600);
-			callout5.phase = 1;
-			callout5.duration = -1;
-			popups.Add(callout5);
+			HelperPopup earthCallout = new HelperPopupCallout("Earth Spell", WSquare.EffectType.Earth, world, 9600);
+			earthCallout.phase = 1;
+			earthCallout.duration = -1;
+			popups.Add(earthCallout);
 			
-			HelperPopup arrows0 = new HelperPopupBottomText("Move the peasant to the earth spell", 11200);
-			arrows0.phase = 1;
-			arrows0.duration = -1;
-			popups.Add(arrows0);
+			HelperPopup moveHint = new HelperPopupBottomText("Move the peasant to the earth spell", 11200);
+			moveHint.phase = 1;
+			moveHint.duration = -1;
+			popups.Add(moveHint);
 			
 			HelperPopup callout = new HelperPopupCallout("Tall Mountains", 18, 10, 1400);
 			callout.phase = 2;
 			popups.Add(callout);
 			
-			HelperPopup calloutRiver = new HelperPopupCallout("Raging Oceans", 21, 16, 2500);
-			calloutRiver.phase = 2;
-			popups.Add(calloutRiver);
+			HelperPopup oceanCallout = new HelperPopupCallout("Raging Oceans", 21, 16, 2500);
+			oceanCallout.phase = 2;
+			popups.Add(oceanCallout);
 
-			HelperPopup ul = new HelperPopupBottomText("Right thumbstick moves the wand. Cast earth with A.", 14400);
-			ul.phase = 2;
-			ul.duration = -1;
-			popups.Add(ul);
+			HelperPopup wandHint = new HelperPopupBottomText("Right thumbstick moves the wand. Cast earth with A.", 14400);
+			wandHint.phase = 2;
+			wandHint.duration = -1;
+			popups.Add(wandHint);
 		}
 		
 		public override void update(HedgeWizard main, GameTime time) {
@@ -665,10 +665,10 @@ namespace HedgeWizard
 				}
 			} else if(currPhase == 3) {
 				if(!addedExtraHelper) {
-					HelperPopup ul = new HelperPopupBottomText("Right thumbstick moves the wand. Cast earth with A.", 500);
-					ul.phase = 3;
-					ul.duration = -1;
-					popups.Add(ul);
+					HelperPopup wandHint = new HelperPopupBottomText("Right thumbstick moves the wand. Cast earth with A.", 500);
+					wandHint.phase = 3;
+					wandHint.duration = -1;
+					popups.Add(wandHint);
 					addedExtraHelper = true;
 				}
 				if(main.world.villageSquares.Count > 0 && main.wizard.getReagents(WSquare.EffectType.Earth) == 0) {
@@ -727,9 +727,9 @@ namespace HedgeWizard
 			rainSpellCallout.phaseLocked = false;
 			popups.Add(rainSpellCallout);
 			
-			HelperPopup callout9 = new HelperPopupCallout("Dry Riverbed", 15, 9, 16500);
-			callout9.duration = 15000;
-			popups.Add(callout9);
+			HelperPopup riverbedCallout = new HelperPopupCallout("Dry Riverbed", 15, 9, 16500);
+			riverbedCallout.duration = 15000;
+			popups.Add(riverbedCallout);
 			
 			HelperPopup rain = new HelperPopupBottomText("Cast rain spells by pressing X", 24500);
 			rain.duration = 10000;
@@ -741,15 +741,15 @@ namespace HedgeWizard
 		{
 			List < AchRecord > achs = new List<AchRecord>();
 			
-			bool visitedAll = true;
+			bool villageProtected = true;
 			if(!HedgeWizard.staticMain.world.getSquare("P", 12).hasEffect(WSquare.EffectType.Water) ||
 				!HedgeWizard.staticMain.world.getSquare("P", 13).hasEffect(WSquare.EffectType.Water) ||
 				!HedgeWizard.staticMain.world.getSquare("P", 14).hasEffect(WSquare.EffectType.Water)) {
-				visitedAll = false;
+				villageProtected = false;
 			}
-			AchRecord selfish = new AchRecord("Village Savior", "Protect the village", visitedAll);
-			achs.Add(selfish);
-			AchRecord burner = new AchRecord("Questionable Morals", "Leave the village to burn", !visitedAll);
+			AchRecord savior = new AchRecord("Village Savior", "Protect the village", villageProtected);
+			achs.Add(savior);
+			AchRecord burner = new AchRecord("Questionable Morals", "Leave the village to burn", !villageProtected);
 			achs.Add(burner);
 			
 			return achs;
@@ -814,8 +814,8 @@ namespace HedgeWizard
 			wind.phaseLocked = false;
 			popups.Add(wind);
 			
-			HelperPopup callout = new HelperPopupCallout("Oddly Placed Fire", 32, 11, 24900);
-			((HelperPopupCallout)callout).showConnectorLine = false;
+			HelperPopupCallout callout = new HelperPopupCallout("Oddly Placed Fire", 32, 11, 24900);
+			callout.showConnectorLine = false;
 			popups.Add(callout);
 		}
 		

@@ -35,8 +35,8 @@ namespace HedgeWizard {
 
         public override List<AchRecord> getAchievements() {
             var achv = new List<AchRecord>();
-            var burningWhite = new AchRecord( "Counterburn", "Save the tower with water", HedgeWizard.staticMain.world.getSquare("L", 15).hasEffect( WSquare.EffectType.Water ));
-			achv.Add(burningWhite);
+            var counterburn = new AchRecord( "Counterburn", "Save the tower with water", HedgeWizard.staticMain.world.getSquare("L", 15).hasEffect( WSquare.EffectType.Water ));
+			achv.Add(counterburn);
 
 
             int numSpellsUnused = AchRecord.getNumUnusedSpells( HedgeWizard.staticMain.world, HedgeWizard.staticMain.wizard, WSquare.EffectType.Fire )
@@ -76,11 +76,11 @@ namespace HedgeWizard {
             hordeB.showConnectorLine = false;
             popups.Add( hordeB );
 
-            HelperPopup bottomFood = new HelperPopupCallout( "Brains", WSquare.StructureType.Village, world, 13500 );
-            popups.Add( bottomFood );
+            HelperPopup villageCallout = new HelperPopupCallout( "Brains", WSquare.StructureType.Village, world, 13500 );
+            popups.Add( villageCallout );
 			
-            HelperPopup bottomFood2 = new HelperPopupCallout( "Brains?", WSquare.StructureType.Tower, world, 14300 );
-            popups.Add( bottomFood2 );
+            HelperPopup towerCallout = new HelperPopupCallout( "Brains?", WSquare.StructureType.Tower, world, 14300 );
+            popups.Add( towerCallout );
 			
             HelperPopup bottomText = new HelperPopupBottomText( "Zombies move towards the closest village or tower" , 30000);
             bottomText.phaseLocked = false;
@@ -90,16 +90,16 @@ namespace HedgeWizard {
 
         public override List<AchRecord> getAchievements() {
 			var achv = new List<AchRecord>();
-            bool countMe = false;
+            bool zombieAtVillage = false;
 
             for (int y = 6; y <= 10; y++)
                 if (HedgeWizard.staticMain.world.getSquare("P", y).hasEffect(WSquare.EffectType.Zombie))
-                    countMe = true;
-            var leftUntouched = new AchRecord( "Village Savior", "Leave no zombies access to the\nvillage", !countMe);
-			achv.Add(leftUntouched);
+                    zombieAtVillage = true;
+            var villageSavior = new AchRecord( "Village Savior", "Leave no zombies access to the\nvillage", !zombieAtVillage);
+			achv.Add(villageSavior);
 
-            var epic = new AchRecord( "Brains!", "Finish just before the village is\neaten", countMe);
-			achv.Add(epic);
+            var brains = new AchRecord( "Brains!", "Finish just before the village is\neaten", zombieAtVillage);
+			achv.Add(brains);
 
             return achv;
         }
@@ -121,8 +121,6 @@ namespace HedgeWizard {
             var spellMiser = new AchRecord( "Spell Miser", "Leave a wind spell unused",  AchRecord.getNumUnusedSpells( HedgeWizard.staticMain.world, HedgeWizard.staticMain.wizard, WSquare.EffectType.Wind) > 0);
 			achv.Add(spellMiser);
 
-			AchRecord.getNumEffectsInWorld( HedgeWizard.staticMain.world, WSquare.EffectType.Zombie );
-			
             var tower = new AchRecord( "Tower Protector", "Stop the zombies' advance\non the tower", HedgeWizard.staticMain.world.getSquare("X", 16).hasEffect( WSquare.EffectType.Water ) );
 			achv.Add(tower);
 
@@ -149,7 +147,7 @@ namespace HedgeWizard {
             var spellMiser = new AchRecord( "Spell Miser", "Leave a wind spell unused",  AchRecord.getNumUnusedSpells( HedgeWizard.staticMain.world, HedgeWizard.staticMain.wizard, WSquare.EffectType.Wind) > 0);
 			achv.Add(spellMiser);
 
-            var leftUntouched = new AchRecord( "Tower Protector", "Leave no water threatening\nthe tower", !(
+            var towerProtector = new AchRecord( "Tower Protector", "Leave no water threatening\nthe tower", !(
                    containsBadRain("M", 1, 4)
                 || containsBadRain("N", 1, 5)
                 || containsBadRain("O", 1, 5)
@@ -158,7 +156,7 @@ namespace HedgeWizard {
                 || containsBadRain("R", 3, 5)
                 || containsBadRain("S", 3, 5)
                 ) );
-			achv.Add(leftUntouched);
+			achv.Add(towerProtector);
 			
             return achv;
         }

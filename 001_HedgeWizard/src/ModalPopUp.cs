@@ -3,7 +3,6 @@ using System.Linq;
 using GUISystem;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using point = Microsoft.Xna.Framework.Point;
 
 namespace HedgeWizard {
   public class ModalPopUp : Control {
@@ -144,8 +143,8 @@ namespace HedgeWizard {
           }
         }
 
-        titleSprite.Location = new point((dialogWidth - titleSprite.Width) / 2, heightOffset + borderSpacing);
-        messageSprite.Location = new point((dialogWidth - messageSprite.Width) / 2, titleSprite.Location.Y + titleSprite.Height);
+        titleSprite.Location = new Point((dialogWidth - titleSprite.Width) / 2, heightOffset + borderSpacing);
+        messageSprite.Location = new Point((dialogWidth - messageSprite.Width) / 2, titleSprite.Location.Y + titleSprite.Height);
         heightSoFar = messageSprite.Location.Y + messageSprite.Bounds.Height + borderSpacing;
 
         if (buttons != null) {
@@ -164,7 +163,7 @@ namespace HedgeWizard {
           tableLM.PerformLayout(buttonsControl);
 
           // increase the height of the dialog
-          buttonsControl.Location = new point((dialogWidth - buttonsControl.Width) / 2, heightSoFar);
+          buttonsControl.Location = new Point((dialogWidth - buttonsControl.Width) / 2, heightSoFar);
           heightSoFar = buttonsControl.Location.Y + buttonsControl.Height + borderSpacing;
         }
       } else {
@@ -173,7 +172,7 @@ namespace HedgeWizard {
           dialogWidth = dialogControl.Width;
         }
         heightSoFar = dialogControl.Height + heightOffset;
-        dialogControl.Location = new point((dialogWidth - dialogControl.Width) / 2, heightOffset);
+        dialogControl.Location = new Point((dialogWidth - dialogControl.Width) / 2, heightOffset);
       }
 
       if (stealFocus) {
@@ -220,7 +219,7 @@ namespace HedgeWizard {
       }
 
       if (stealFocus) {
-        Control focusControl = new Control(); ;
+        Control focusControl = new Control();
         focusControl.Parent = this;
         focusControl.KeyDown += focusControl_KeyDown;
         focusControl.KeyUp += focusControl_KeyUp;

@@ -150,7 +150,7 @@ namespace HedgeWizard
 
 			if (HedgeWizard.staticMain.world!=null && HedgeWizard.staticMain.world.tutorial!=null)
 				HedgeWizard.staticMain.world.tutorial.pausePhase();
-			StandardColor = new Color(0, 0, 0, 0);
+			StandardColor = HedgeWizard.transparent;
 			showingMenu = this;
 			oldFocus=GUISystem.GUI.GetFocus(HedgeWizard.transPlayerIndexToFocusStream(HedgeWizard.staticMain.getCurrentPlayer()));
 			{
@@ -192,10 +192,10 @@ namespace HedgeWizard
 			
 			for (int levelElement = 1; LevelLoader.levelExists( levelElement); levelElement++)
 			{
-				string len=LevelLoader.getLevelTitle(levelElement);
-				if (len == "Secret Level!")
+				string title=LevelLoader.getLevelTitle(levelElement);
+				if (title == "Secret Level!")
 					break;
-				addLevelButton(len, levelElement, levelList);
+				addLevelButton(title, levelElement, levelList);
 			}
 			selectLevelButton(HedgeWizard.staticMain.currentLevel, true);
 

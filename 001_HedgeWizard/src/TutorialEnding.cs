@@ -471,12 +471,12 @@ namespace HedgeWizard
         {
             hedgeMaster.Location = new Point(1026, 34);
             hedgeMaster.Image = RenderSystem.GetRenderableHandle("hedgeMaster-right");
-            FlyToAnimation masterPopLeft = new FlyToAnimation(hedgeMaster, 1500,
+            FlyToAnimation masterPopRight = new FlyToAnimation(hedgeMaster, 1500,
                 FlyToAnimation.TimeMeasure.Time, new Point(hedgeMaster.Location.X + 50, hedgeMaster.Location.Y), false);
-            masterPopLeft.remainingStartDelay = 3000;
-            masterPopLeft.runDuringGamePause = true;
-            masterPopLeft.removeEvent = masterPopInRight;
-            HedgeWizard.staticMain.getAniman().addAnimation(masterPopLeft);
+            masterPopRight.remainingStartDelay = 3000;
+            masterPopRight.runDuringGamePause = true;
+            masterPopRight.removeEvent = masterPopInRight;
+            HedgeWizard.staticMain.getAniman().addAnimation(masterPopRight);
         }
 
         private void masterPopInRight()
@@ -508,19 +508,19 @@ namespace HedgeWizard
         private void playEndingHammer()
         {
             HedgeWizard.staticMain.sounds.ensureSound("endingHammer").playNew(false);
-            TimeWastingAnimation waitForAnims = new TimeWastingAnimation(2500 / speedMult);
-            waitForAnims.runDuringGamePause = true;
-            waitForAnims.removeEvent = playEndingSaw2;
-            HedgeWizard.staticMain.getAniman().addAnimation(waitForAnims);
+            TimeWastingAnimation waitForSaw2 = new TimeWastingAnimation(2500 / speedMult);
+            waitForSaw2.runDuringGamePause = true;
+            waitForSaw2.removeEvent = playEndingSaw2;
+            HedgeWizard.staticMain.getAniman().addAnimation(waitForSaw2);
         }
 
         private void playEndingSaw2()
         {
             HedgeWizard.staticMain.sounds.ensureSound("endingSaw2").playNew(false);
-            TimeWastingAnimation waitForAnims = new TimeWastingAnimation(2000 / speedMult);
-            waitForAnims.runDuringGamePause = true;
-            waitForAnims.removeEvent = playEndingCutting;
-            HedgeWizard.staticMain.getAniman().addAnimation(waitForAnims);
+            TimeWastingAnimation waitForCutting = new TimeWastingAnimation(2000 / speedMult);
+            waitForCutting.runDuringGamePause = true;
+            waitForCutting.removeEvent = playEndingCutting;
+            HedgeWizard.staticMain.getAniman().addAnimation(waitForCutting);
         }
 
         private void playEndingCutting()
