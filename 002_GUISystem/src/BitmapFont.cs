@@ -19,7 +19,7 @@ namespace GUISystem
         private readonly Dictionary<TwoChar, int> kerningPairs = new Dictionary<TwoChar, int>();
 
         //char->glyph handle
-        private readonly CharDictionary<RenderableHandle> glyphNames = new CharDictionary<RenderableHandle>();
+        private readonly CharDictionary<RenderableHandle> glyphHandles = new CharDictionary<RenderableHandle>();
 
         //font glyph offsets
         private readonly CharDictionary<Point> glyphOffsets = new CharDictionary<Point>();
@@ -38,7 +38,7 @@ namespace GUISystem
             if (charWidths.ContainsKey(charToAdd)) throw new ArgumentException("charToAdd");
 
             charWidths.Add(charToAdd, width);
-            glyphNames.Add(charToAdd, RenderSystem.GetRenderableHandle(glyphName));
+            glyphHandles.Add(charToAdd, RenderSystem.GetRenderableHandle(glyphName));
             glyphOffsets.Add(charToAdd, glyphOffset);  
         }
 
@@ -86,10 +86,10 @@ namespace GUISystem
 
         public RenderableHandle GetGlyphOfChar(char a)
         {
-            if (glyphNames.ContainsKey(a))
-                return glyphNames[a];
+            if (glyphHandles.ContainsKey(a))
+                return glyphHandles[a];
 
-            return glyphNames[DefaultCharacter];
+            return glyphHandles[DefaultCharacter];
         }
 
         public Point GlyphOffset(char a)

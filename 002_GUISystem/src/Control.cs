@@ -149,15 +149,15 @@ namespace GUISystem
 		{
 			get
 			{
-				int tmp = 1;
+				int depth = 1;
 				Control cc = this;
 				
 				while ( cc != null )
 				{
 					cc = cc.Parent;
-					++tmp;
+					++depth;
 				}
-				return tmp;
+				return depth;
 			}
 		}
 		
@@ -230,7 +230,7 @@ namespace GUISystem
 		{
 			get
 			{
-				return ((TopLevelControl) != null);
+				return TopLevelControl != null;
 			}
 		}
 		
@@ -283,8 +283,7 @@ namespace GUISystem
 		public void SendToBack()
 		{
 			if (Parent != null)
-				if (Parent != null)
-					ZOrder = 0;
+				ZOrder = 0;
 		}
 
 		/// <summary>
@@ -899,7 +898,7 @@ namespace GUISystem
 			return !(colors == null);
 		}
 
-		public virtual Color ForegoundColor {
+		public virtual Color ForegroundColor {
 			get { 
 				if (Hovering & GetFlag (ControlFlags1.HoverForeColorSet)) {
 					return HoverColor;

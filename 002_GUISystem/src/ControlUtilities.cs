@@ -32,8 +32,8 @@ namespace GUISystem
 					break;
 				case ( int )ContentLayout.MiddleLeft:
 					{
-						int fauxHeight = contentHeight / 2;
-						styleY = bounds.Height / 2 - fauxHeight;
+						int halfHeight = contentHeight / 2;
+						styleY = bounds.Height / 2 - halfHeight;
 					}
 					break;
 				case ( int )ContentLayout.BottomLeft:
@@ -49,8 +49,8 @@ namespace GUISystem
 					break;
 				case ( int )ContentLayout.TopCenter:
 					{
-						int fauxWidth = contentWidth / 2;
-						styleX = bounds.Width / 2 - fauxWidth;
+						int halfWidth = contentWidth / 2;
+						styleX = bounds.Width / 2 - halfWidth;
 					}
 					break;
 				case ( int )ContentLayout.TopRight:

@@ -28,7 +28,7 @@ namespace GUISystem
                 else    // was detached, need to attach
                 {
                     // Need to register custom renderer with system
-                    riCustomType = RenderSystem.RegisterCustomerRenderItemType(OnCustomRender);
+                    riCustomType = RenderSystem.RegisterCustomRenderItemType(OnCustomRender);
                 }
             }
             OnParentChanged();

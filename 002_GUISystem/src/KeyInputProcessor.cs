@@ -145,9 +145,9 @@ namespace GUISystem
 
                     FocusStream fs = TranslateiPlayerIndexToStream(iPlayerIndex);
                     GUI.SendKeyDownEvent(new KeyEvent(fs, key, currentModifiers));
+                    // Special key -- doesn't produce a press event
                     if (key != GuiKeys.ControllerConnected)
                     {
-                        // Special key -- doesn't produce a press event
                         GUI.SendKeyPressEvent(new KeyPressEvent(fs, key, currentModifiers));
                         mostRecentlyPressedKey[iPlayerIndex] = key;
                     }
@@ -163,22 +163,22 @@ namespace GUISystem
             GUI.SendCaretVisible(iPlayerIndex);
         }
 
-        internal static void GetKeysUpDown(PlayerIndex? PlayerIndex, out List<GuiKeys> keyUpKeys, out List<GuiKeys> keyDownKeys, out KeyModifierEnum currentModifiers)
+        internal static void GetKeysUpDown(PlayerIndex? playerIndex, out List<GuiKeys> keyUpKeys, out List<GuiKeys> keyDownKeys, out KeyModifierEnum currentModifiers)
         {
-            int iPlayerIndex = TranslatePlayerIndex(PlayerIndex);
+            int iPlayerIndex = TranslatePlayerIndex(playerIndex);
 
             int keysPressedTotal;
-            GuiKeys[] keysPressed = GetKeysFromGamePadState(PlayerIndex, out GlobalGamePadStates[iPlayerIndex], out GlobalKeyboardStates[iPlayerIndex], out keysPressedTotal);
+            GuiKeys[] keysPressed = GetKeysFromGamePadState(playerIndex, out GlobalGamePadStates[iPlayerIndex], out GlobalKeyboardStates[iPlayerIndex], out keysPressedTotal);
 
             keyUpKeys = GlobalKeysDown[iPlayerIndex * 3 + globalArrayAdjustor];
-            List<GuiKeys> keysPressedLastFrame = GlobalKeysDown[iPlayerIndex * 3 + (globalArrayAdjustor + 1) % 3];
-            keysPressedLastFrame.Clear();
+            List<GuiKeys> keysPressedThisFrame = GlobalKeysDown[iPlayerIndex * 3 + (globalArrayAdjustor + 1) % 3];
+            keysPressedThisFrame.Clear();
             keyDownKeys = GlobalKeysDown[iPlayerIndex * 3 + (globalArrayAdjustor + 2) % 3];
             keyDownKeys.Clear();
             // Create a list of keys down this frame
             for (int i = 0; i < keysPressedTotal; i++)
             {
-                keysPressedLastFrame.Add(keysPressed[i]);
+                keysPressedThisFrame.Add(keysPressed[i]);
                 keyDownKeys.Add(keysPressed[i]);
             }
 
@@ -216,7 +216,7 @@ namespace GUISystem
 
             if (iPlayerIndex == 0)  // must be a keyboard event
             {
-                foreach (var key in keysPressedLastFrame)  // the keys held now: the locks toggle when newly down, the modifiers hold
+                foreach (var key in keysPressedThisFrame)  // the keys held now: the locks toggle when newly down, the modifiers hold
                 {
                     switch (key)
                     {
@@ -234,21 +234,21 @@ namespace GUISystem
             s_numLockStates[iPlayerIndex] = ((currentModifiers & KeyModifierEnum.NumLock) != 0);
         }
 
-        internal static GuiKeys[] GetKeysFromGamePadState(PlayerIndex? PlayerIndex, out GamePadState gps, out KeyboardState kbs, out int keysPressedTotal)
+        internal static GuiKeys[] GetKeysFromGamePadState(PlayerIndex? playerIndex, out GamePadState gps, out KeyboardState kbs, out int keysPressedTotal)
         {
             keysPressedTotal = 0;
 
-            if (PlayerIndex.HasValue)
-                gps = GamePad.GetState(PlayerIndex.Value);
+            if (playerIndex.HasValue)
+                gps = GamePad.GetState(playerIndex.Value);
             else
                 gps = new GamePadState();
-            if (!gps.IsConnected && PlayerIndex.HasValue)
+            if (!gps.IsConnected && playerIndex.HasValue)
             {
                 kbs = new KeyboardState();
                 return EmptyKeys;   // Saves GC from Alloc/Dealloc a hundred thousand times
             }
 
-            if (PlayerIndex.HasValue)
+            if (playerIndex.HasValue)
                 kbs = new KeyboardState();
             else
                 kbs = Keyboard.GetState();

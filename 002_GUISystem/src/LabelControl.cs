@@ -75,7 +75,7 @@ namespace GUISystem
 			if( Font == null ) throw new NotSupportedException( "Font not set" );
 			Point textLocation = ControlUtilities.ComputeContentLocation( m_layout, ClientSize, m_textWidth, m_textHeight );
 			Rectangle textRect = new Rectangle( textLocation.X, textLocation.Y, Bounds.Width - textLocation.X, Bounds.Height - textLocation.Y );
-			RenderSystem.DrawAndMeasureStringInBox( visualList, null, Font, Text, textRect, ForegoundColor );
+			RenderSystem.DrawAndMeasureStringInBox( visualList, null, Font, Text, textRect, ForegroundColor );
 		}
 
 	}

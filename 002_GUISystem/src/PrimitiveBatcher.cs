@@ -348,14 +348,14 @@ namespace GUISystem
 
             Vector2 vec = R - L;
 
-            Vector4 BoundingBox2 = new Vector4();
-            BoundingBox2.Z = Vector2.Dot(vec, vec);
-            BoundingBox2.Z = (float)Math.Sqrt(BoundingBox2.Z);
-            BoundingBox2.Z = BoundingBox2.Z + 2;
-            BoundingBox2.W = thickness + 1;
-            thickness = BoundingBox2.W;
+            Vector4 lineSize = new Vector4();
+            lineSize.Z = Vector2.Dot(vec, vec);
+            lineSize.Z = (float)Math.Sqrt(lineSize.Z);
+            lineSize.Z = lineSize.Z + 2;
+            lineSize.W = thickness + 1;
+            thickness = lineSize.W;
 
-            float determinant = (float)Math.Atan2(vec.Y, vec.X);
+            float angle = (float)Math.Atan2(vec.Y, vec.X);
 
             float t, b;
             if (A.Y > B.Y)
@@ -379,22 +379,22 @@ namespace GUISystem
 
             VerticesLine[i] = new Vertex2DPositionTexture4DTexture1DTexture4DColor(
                 locationTopLeft,
-                new Vector4(-halfVec.X, -halfVec.Y, BoundingBox2.Z, BoundingBox2.W),
-                determinant,
+                new Vector4(-halfVec.X, -halfVec.Y, lineSize.Z, lineSize.W),
+                angle,
                 boundingBox,
                 color);
 
             VerticesLine[i + 1] = new Vertex2DPositionTexture4DTexture1DTexture4DColor(
                 new Vector2(locationBottomRight.X, locationTopLeft.Y),
-                new Vector4(halfVec.X, -halfVec.Y, BoundingBox2.Z, BoundingBox2.W),
-                determinant,
+                new Vector4(halfVec.X, -halfVec.Y, lineSize.Z, lineSize.W),
+                angle,
                 boundingBox,
                 color);
 
             VerticesLine[i + 2] = new Vertex2DPositionTexture4DTexture1DTexture4DColor(
                 locationBottomRight,
-                new Vector4(halfVec.X, halfVec.Y, BoundingBox2.Z, BoundingBox2.W),
-                determinant,
+                new Vector4(halfVec.X, halfVec.Y, lineSize.Z, lineSize.W),
+                angle,
                 boundingBox,
                 color);
 
@@ -403,8 +403,8 @@ namespace GUISystem
 
             VerticesLine[i + 5] = new Vertex2DPositionTexture4DTexture1DTexture4DColor(
                 new Vector2(locationTopLeft.X, locationBottomRight.Y),
-                new Vector4(-halfVec.X, halfVec.Y, BoundingBox2.Z, BoundingBox2.W),
-                determinant,
+                new Vector4(-halfVec.X, halfVec.Y, lineSize.Z, lineSize.W),
+                angle,
                 boundingBox,
                 color);
 

@@ -11,7 +11,7 @@ namespace GUISystem
     #region Fields & Properties
 
     static Dictionary<string, RenderItem> renderables = new Dictionary<string, RenderItem>();
-    static Dictionary<string, RenderableHandle> renderablesHandleLists = new Dictionary<string, RenderableHandle>();
+    static Dictionary<string, RenderableHandle> renderableHandles = new Dictionary<string, RenderableHandle>();
     static List<RenderItem> renderableHandleTable = new List<RenderItem>();
     static List<string> renderableHandleToStringTable = new List<string>();
     static Dictionary<string, int> textures = new Dictionary<string, int>();
@@ -135,13 +135,13 @@ namespace GUISystem
     public static RenderableHandle GetRenderableHandle(string name)
     {
       RenderableHandle handle = RenderableHandle.None;
-      if (renderablesHandleLists.TryGetValue(name, out handle) == true) {
+      if (renderableHandles.TryGetValue(name, out handle) == true) {
         return handle;
       }
       RenderSystem.renderableHandleTable.Add(renderables[name]);
       RenderSystem.renderableHandleToStringTable.Add(name);
       handle = (RenderableHandle)(RenderSystem.renderableHandleTable.Count - 1);
-      renderablesHandleLists[name] = handle;
+      renderableHandles[name] = handle;
       return handle;
     }
 
@@ -300,20 +300,20 @@ namespace GUISystem
         minx = minx2;
       if (maxx2 < maxx)
         maxx = maxx2;
-      minx2 = miny + a.W;
-      maxx2 = miny2 + b.W;
+      double maxy = miny + a.W;
+      double maxy2 = miny2 + b.W;
       if (miny2 > miny)
         miny = miny2;
-      if (maxx2 < minx2)
-        minx2 = maxx2;
+      if (maxy2 < maxy)
+        maxy = maxy2;
       if (minx > maxx)
         minx = maxx;
-      if (miny > minx2)
-        miny = minx2;
+      if (miny > maxy)
+        miny = maxy;
       result.X = (float)minx;
       result.Y = (float)miny;
       result.Z = (float)(maxx - minx);
-      result.W = (float)(minx2 - miny);
+      result.W = (float)(maxy - miny);
     }
 
     private struct Pair<X, Y>
@@ -398,8 +398,7 @@ namespace GUISystem
               renderingBatch.DrawLine(ri.LineA, ri.LineB, ri.LineThickness, ri.LineColor, clip);
               break;
             case RenderItemType.AdjustClipContext:
-              Vector2 virtualPixelOffset = offset;
-              clipStack.Push(new Pair<Vector2, Vector4>(virtualPixelOffset, clip));
+              clipStack.Push(new Pair<Vector2, Vector4>(offset, clip));
 
               offset.X += ri.destRect.X;
               offset.Y += ri.destRect.Y;
@@ -434,8 +433,7 @@ namespace GUISystem
                 began = false;
                 renderingBatch.End();
               }
-              CustomRenderItemDelegate CRSystemDelegate = s_customRenderTypes[ri.type];
-              CRSystemDelegate(ri.type, device, offset, clip, ri.param1, ri.param2);
+              s_customRenderTypes[ri.type](ri.type, device, offset, clip, ri.param1, ri.param2);
               break;
           }
 
@@ -732,9 +730,8 @@ namespace GUISystem
       Color c = Premultiply(color);
       for (int x = startPos; x < endPos; x++)
       {
-        Point l = new Point();
         Point offset = bitmapFont.GlyphOffset(str[x]);
-        l = new Point(location.X + offset.X, location.Y + offset.Y);
+        Point l = new Point(location.X + offset.X, location.Y + offset.Y);
         ShadedGlyphColorPremultiplied(renderItems, l, bitmapFont.GetGlyphOfChar(str[x]), c);
         if (x < str.Length - 1)
         {
@@ -940,7 +937,7 @@ namespace GUISystem
     static RenderItemType s_lastAssignedRenderItemType = RenderItemType.JumpToChildren;
     static List<RenderItemType> s_freeTypes = new List<RenderItemType>();
 
-    public static RenderItemType RegisterCustomerRenderItemType(CustomRenderItemDelegate customDelegate)
+    public static RenderItemType RegisterCustomRenderItemType(CustomRenderItemDelegate customDelegate)
     {//User needs to note both rendertype and delegate, this method doesn't guarantee same renderType for different RenderSystem instances.
       RenderItemType ret;
       if (s_freeTypes.Count > 0)

@@ -90,10 +90,10 @@ namespace GUISystem
                 throw new NotSupportedException("Font not set");
 
             RenderSystem.DrawAndMeasureStringInBox(visualList, s_caretLocator,
-                Font, Text, new Rectangle(0, 0, Bounds.Width, Bounds.Height), ForegoundColor);
+                Font, Text, new Rectangle(0, 0, Bounds.Width, Bounds.Height), ForegroundColor);
 
             if (GUI.GetCaretVisible(this))
-                RenderSystem.DrawString(visualList, Font, "|", s_caretLocator[caretLocation], ForegoundColor);
+                RenderSystem.DrawString(visualList, Font, "|", s_caretLocator[caretLocation], ForegroundColor);
         }
     }
 }
