@@ -22,7 +22,7 @@ namespace GUISystem
         static TopLevelControl s_topLevelControl;
         static TopLevelControl[] s_secondaryControls = new TopLevelControl[0];
         static bool[] s_secondaryRenderStatus = new bool[0];
-        static Control[] s_focus = new Control[7];
+        static Control[] s_focus = new Control[GameDialogSlot + 1];
         static bool[] s_caretVisible = new bool[DeviceSlots];
         static Control s_capture;
         static ButtonState s_lastLButton = ButtonState.Released, s_lastRButton = ButtonState.Released;

@@ -91,8 +91,7 @@ public class GuiKeysDictionary<U>
             return false;
         }
 
-        int indexInitial = ((int)key) % m_hash.Length;
-        int index = indexInitial;
+        int index = ((int)key) % m_hash.Length;
 
         KeyValuePair kvp;
         for (int probes = 0; probes < m_hash.Length; probes++)
@@ -124,8 +123,7 @@ public class GuiKeysDictionary<U>
             return false;
         }
 
-        int indexInitial = ((int)key) % m_hash.Length;
-        int index = indexInitial;
+        int index = ((int)key) % m_hash.Length;
 
         KeyValuePair kvp;
         for (int probes = 0; probes < m_hash.Length; probes++)

@@ -229,7 +229,7 @@ namespace GUISystem
 		private static byte GetFromArrayHelper (byte[] map, int x, int y, int width)
 		{
 			int index = (x + y * width) * 2;
-			return (byte) ((byte) map[index + 1] & (byte) 0xF);
+			return (byte) (map[index + 1] & 0xF);
 		}
 
 		#endregion
@@ -245,7 +245,7 @@ namespace GUISystem
 			}
 
 			Size mapSize = this.InfluenceMapSize;
-			Vector2 extentPerUnitZoom = new Vector2 (mapSize.Width + 1, this.InfluenceMapSize.Height + 1);
+			Vector2 extentPerUnitZoom = new Vector2 (mapSize.Width + 1, mapSize.Height + 1);
 			extentPerUnitZoom *= s_TileSize / ScalingFactor;
 			Vector2 drawSize = new Vector2 (this.Width, this.Height);
 			Vector2 virtualMoveOffset = (extentPerUnitZoom - drawSize) / 2.0f;

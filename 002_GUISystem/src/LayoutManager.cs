@@ -99,7 +99,6 @@ namespace GUISystem
         }
         private void SetControlSizeStackDirection(Control ctl, int size)
         {
-            Rectangle r = ctl.Bounds;
             if (m_fVertical)
             {
                 ctl.Height = size;

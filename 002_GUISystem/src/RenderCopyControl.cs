@@ -76,7 +76,7 @@ namespace GUISystem
         Size getZoomedSize()
         {
             Size otherSize = m_otherControl.Size;
-            return new Size((int)Math.Ceiling(otherSize.Width * Zoom.X), (int)Math.Ceiling(m_otherControl.Size.Height * Zoom.Y));
+            return new Size((int)Math.Ceiling(otherSize.Width * Zoom.X), (int)Math.Ceiling(otherSize.Height * Zoom.Y));
         }
 
         void RenderCopyControl_BoundsChanged(Control obj)

@@ -102,14 +102,12 @@ namespace GUISystem
 			} else {
 				sizer.Width = ClientWidth - m_scrollUpButton.Bounds.Width - m_scrollDownButton.Bounds.Width;
 			}
-			Point newLocation = ControlUtilities.ComputeContentLocation( ContentLayout.MiddleCenter, ClientSize, sizer.Width, sizer.Height );
-			sizer.Location = newLocation;
+			sizer.Location = ControlUtilities.ComputeContentLocation( ContentLayout.MiddleCenter, ClientSize, sizer.Width, sizer.Height );
 			m_slideAreaControl.Bounds = sizer;
 
 			// Layout the thumb to the zeroth position
 			sizer = m_thumbControl.Bounds;
-			Point newLoc2 = ControlUtilities.ComputeContentLocation( ContentLayout.MiddleCenter, ClientSize, sizer.Width, sizer.Height );
-			sizer.Location = newLoc2;
+			sizer.Location = ControlUtilities.ComputeContentLocation( ContentLayout.MiddleCenter, ClientSize, sizer.Width, sizer.Height );
 			m_thumbControl.Bounds = sizer;
 			LayoutThumb();
 
